@@ -512,9 +512,9 @@ public sealed class ClassicApiService
             offers.Add(ParseSpecialOffer(offerToken));
         }
 
-        foreach (var offerToken in (response["offers"] as JArray ?? []).OfType<JObject>())
+        foreach (var listedOfferToken in (response["offers"] as JArray ?? []).OfType<JObject>())
         {
-            var offer = ParseSpecialOffer(offerToken);
+            var offer = ParseSpecialOffer(listedOfferToken);
             if (offer.Id > 0 && offers.All(existing => existing.Id != offer.Id))
             {
                 offers.Add(offer);
