@@ -1,0 +1,23 @@
+using System.Runtime.CompilerServices;
+
+namespace QuaviRia.Tests;
+
+/// <summary>Redirects all launcher state (LauncherRuntimePaths) before any test touches it.</summary>
+internal static class TestRoot
+{
+    public static string Path { get; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "quaviria-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Initialize()
+    {
+        Directory.CreateDirectory(Path);
+        Environment.SetEnvironmentVariable("QUAVIRIA_TEST_ROOT", Path);
+    }
+
+    public static string NewFolder()
+    {
+        var folder = System.IO.Path.Combine(Path, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+}
