@@ -11,7 +11,6 @@ using QuaviRia.App.Controls;
 using Microsoft.Web.WebView2.Core;
 using QuaviRia.App.Services;
 using QuaviRia.Core.Infrastructure;
-using QuaviRia.Core.Theming;
 using WinForms = System.Windows.Forms;
 
 namespace QuaviRia.App

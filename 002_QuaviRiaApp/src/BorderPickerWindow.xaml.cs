@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using QuaviRia.App.Chrome;
-using QuaviRia.App.Theming;
 using QuaviRia.Core.Models;
 
 namespace QuaviRia.App

@@ -1,11 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using QuaviRia.App.Download;
-using QuaviRia.App.Mirrors;
-using QuaviRia.Core.Download;
-using QuaviRia.Core.Fabric;
-using QuaviRia.Core.Modrinth;
-using QuaviRia.Core.Profiles;
-using QuaviRia.Core.Runtime;
 
 namespace QuaviRia.App.ViewModels;
 

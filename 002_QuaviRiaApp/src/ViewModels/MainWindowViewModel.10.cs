@@ -9,19 +9,10 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaviRia.Core.Models;
-using QuaviRia.Core.Accounts;
-using QuaviRia.Core.Game;
-using QuaviRia.Core.Settings;
-using QuaviRia.Core.Discord;
-using QuaviRia.Core.Diagnostics;
 using QuaviRia.Core.Infrastructure;
 using QuaviRia.Core.Services;
 using QuaviRia.App.Accounts;
-using QuaviRia.App.Diagnostics;
-using QuaviRia.App.Logging;
-using QuaviRia.App.Patching;
 using QuaviRia.App.Services;
-using QuaviRia.App.Website;
 
 namespace QuaviRia.App.ViewModels;
 

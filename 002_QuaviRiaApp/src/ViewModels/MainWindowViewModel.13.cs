@@ -9,7 +9,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using QuaviRia.App.Localization;
 using QuaviRia.Core.Models;
-using QuaviRia.Core.Security;
 using QuaviRia.Core.Services;
 using WinForms = System.Windows.Forms;
 

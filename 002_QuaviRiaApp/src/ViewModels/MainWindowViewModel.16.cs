@@ -12,13 +12,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuaviRia.App.Helpers;
 using QuaviRia.App.Services;
-using QuaviRia.App.Theming;
-using QuaviRia.Core.Configuration;
 using QuaviRia.Core.Infrastructure;
 using QuaviRia.Core.Models;
-using QuaviRia.Core.Protocols;
 using QuaviRia.Core.Services;
 using QuaviRia.Core.Utilities;
 

@@ -1,9 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaviRia.Core.Services;
-using QuaviRia.Core.Security;
 using QuaviRia.App.Services;
-using QuaviRia.App.Services.Launch;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;

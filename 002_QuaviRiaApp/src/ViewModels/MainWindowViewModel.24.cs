@@ -4,8 +4,6 @@ using Microsoft.Win32;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaviRia.App.Localization;
-using QuaviRia.App.ViewModels.Profiles;
-using QuaviRia.Backend.Services;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;
 using System.Windows;
@@ -342,58 +340,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
 
         await CheckLauncherUpdateAsync(manual: true);
-    }
-
-    [RelayCommand]
-    private void SelectLauncherLottery(LauncherLotteryDefinition? lottery)
-    {
-        // Reselecting the current lottery is ignored so its preview and transient state are not
-        // reset.
-        if (lottery is null || ReferenceEquals(lottery, SelectedLauncherLottery))
-        {
-            return;
-        }
-
-        SelectedLauncherLottery = lottery;
-    }
-
-    [RelayCommand]
-    private void ToggleLauncherLottoDescription()
-    {
-        IsLauncherLottoDescriptionExpanded = !IsLauncherLottoDescriptionExpanded;
-    }
-
-    [RelayCommand]
-    private void ToggleLauncherLottoRates()
-    {
-        IsLauncherLottoRatesExpanded = !IsLauncherLottoRatesExpanded;
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSpinLauncherLotto))]
-    private async Task SpinLauncherLottoAsync()
-    {
-        await HandleLauncherLottoActionAsync(continuousMode: false);
-    }
-
-    [RelayCommand(CanExecute = nameof(CanSpinLauncherLotto))]
-    private async Task AutoRollLauncherLottoAsync()
-    {
-        await HandleLauncherLottoActionAsync(continuousMode: true);
-    }
-
-    [RelayCommand]
-    private void CopyPatchSupportDetails()
-    {
-        // Blocker priority: an explicit blocking client status first, then a pending launcher
-        // update, otherwise "None".
-        var blocker = !string.IsNullOrWhiteSpace(BlockingClientStatus) ? BlockingClientStatus :
-            HasLauncherUpdate ? $"Launcher update {LauncherUpdateInfo?.LatestVersion ?? LauncherVersion} is available." : "None";
-        // Missing versions are shown as "-" so the copied report always has every field.
-        var text = $"{L("Form.PatchDetailsTitle", "Patch Details")}\n{L("Form.PatchDetailsHelp", "If an auto patch stops before it finishes, share this with support.")}\n\nCurrent version: {(string.IsNullOrWhiteSpace(LauncherVersion) ? "-" : LauncherVersion)}\nLatest version: {LauncherUpdateInfo?.LatestVersion ?? "-"}\nStatus: {LauncherUpdateStatus}\nDetail: {LauncherUpdateDetail}\nBlocker: {blocker}\nGame folder: {GetBlockingClientSummary()}";
-        // Clipboard access can throw when another process holds the clipboard, so the failure is
-        // reported in the news status instead of propagating.
-        try { System.Windows.Clipboard.SetText(text); ModuleDeckNewsStatus = L("Form.PatchDetailsCopied", "Patch details copied."); }
-        catch (Exception ex) { ModuleDeckNewsStatus = $"Unable to copy patch details: {ex.Message}"; }
     }
 
     public record LanguageChoice(string Code, string Label);

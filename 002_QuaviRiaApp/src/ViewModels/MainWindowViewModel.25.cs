@@ -10,16 +10,12 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuaviRia.App.Commands;
 using QuaviRia.App.Localization;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Forms = System.Windows.Forms;
-using QuaviRia.App.Models;
 using QuaviRia.App.Services;
-using QuaviRia.App.Views;
 using QuaviRia.Core;
-using QuaviRia.Core.Installations;
 using QuaviRia.Core.Models;
 using Microsoft.Win32;
 

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using QuaviRia.App.Services;
 using QuaviRia.Core.Services;
 using QuaviRia.Core.Models;
-using QuaviRia.App.Views;
 using System.Windows;
 using System.Windows.Threading;
 using WinForms = System.Windows.Forms;
@@ -257,23 +256,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             IsBusy = false;
             StatusHeadline = "Respawn launcher ready.";
-        }
-    }
-
-    /// <summary>
-    /// Closes the toast after 6 seconds on the UI thread. When the application is shutting down,
-    /// Current can be null and the close is skipped. Any exception is swallowed so a
-    /// fire-and-forget dismiss never surfaces.
-    /// </summary>
-    private async Task DismissToastLaterAsync(LauncherToastNotification toast)
-    {
-        try
-        {
-            await Task.Delay(TimeSpan.FromSeconds(6));
-            Application.Current?.Dispatcher.Invoke(() => CloseToast(toast));
-        }
-        catch
-        {
         }
     }
 }

@@ -1,12 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuaviRia.App.Branding;
-using QuaviRia.App.Help;
-using QuaviRia.App.Links;
 using QuaviRia.Core;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;
-using QuaviRia.Resources;
 using Microsoft.Web.WebView2.Wpf;
 using System;
 using System.Collections.Generic;

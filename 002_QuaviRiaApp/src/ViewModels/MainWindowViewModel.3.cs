@@ -10,8 +10,6 @@ using System.Windows.Controls;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;
 using QuaviRia.App.Accounts;
-using QuaviRia.App.Branding;
-using QuaviRia.App.Client;
 using QuaviRia.App.Identity;
 using QuaviRia.App.Shop;
 

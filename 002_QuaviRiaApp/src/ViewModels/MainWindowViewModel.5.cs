@@ -13,9 +13,7 @@ using CommunityToolkit.Mvvm.Input;
 using QuaviRia.Core.Infrastructure;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;
-using QuaviRia.Trust;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using LauncherStatusType = QuaviRia.Core.Models.LauncherStatusType;
 
 namespace QuaviRia.App.ViewModels;
 

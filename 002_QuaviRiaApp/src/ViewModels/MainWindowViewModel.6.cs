@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using QuaviRia.App.Services;
 using QuaviRia.App.Shop;
-using QuaviRia.Core.Diagnostics;
 using QuaviRia.Core.Infrastructure;
 using QuaviRia.Core.Models;
 using Microsoft.Win32;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using QuaviRia.App.Accounts;
-using QuaviRia.App.Modules;
 using QuaviRia.App.Services;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;

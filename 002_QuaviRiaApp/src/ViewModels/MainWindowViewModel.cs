@@ -134,12 +134,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private double animatedPvpTokensBalance;
 
-    /// <summary>
-    /// This initial value is set on the field itself, so the generated property does not raise a
-    /// change notification for it when the object is built.
-    /// </summary>
     [ObservableProperty]
-    private LauncherShopSectionOption selectedShopSection = LauncherShopSectionOption.LauncherContent;
+    private LauncherShopSectionOption? selectedShopSection;
 
     [ObservableProperty]
     private LauncherShopSubcategoryOption? selectedShopSubcategory;
@@ -291,7 +287,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(SpinLauncherLottoCommand))]
     [NotifyCanExecuteChangedFor(nameof(AutoRollLauncherLottoCommand))]
-    private LauncherLotteryDefinition selectedLauncherLottery = LauncherLotteryDefinition.Regular;
+    private LauncherLotteryDefinition? selectedLauncherLottery;
 
     /// <summary>
     /// Both lottery detail panels start out expanded.
