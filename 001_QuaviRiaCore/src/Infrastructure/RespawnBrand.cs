@@ -24,6 +24,7 @@ public static class RespawnBrand
         (VietnameseClientLocale, VietnameseClientLabel)
     ];
     public const string RealmName = "Jade Dynasty 531";
+    public const string ClientSet = RealmName;
     public const string SiteRoot = "https://portal.example";
     public const string WebsiteBaseUrl = SiteRoot + "/games/jade-dynasty";
     public const string BackendBaseUrl = SiteRoot + "/api/v1/launcher";

@@ -428,6 +428,7 @@ public sealed class LauncherSettings
     public string DiscordSecondaryButtonLabel { get; set; } = "Join our Discord";
     public string DiscordSecondaryButtonUrl { get; set; } = "https://lanlevex.gg";
     public bool PauseBackgroundWhenInactive { get; set; } = true;
+    public bool? DisableLoginNameEnrichmentNetwork { get; set; }
     public double UiSoundVolume { get; set; } = DefaultUiSoundVolume;
     public bool UiMusicEnabled { get; set; } = true;
     public string JsonManifestUrl { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/en/manifest.json";

@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using QuaviRia.Core.Models;
 
 namespace QuaviRia.App.ViewModels;
 
@@ -225,4 +226,98 @@ public sealed class LauncherLottoBurstItem
     /// Already formatted text, unlike the reward classes that derive it from Amount.
     /// </summary>
     public string AmountText { get; init; } = string.Empty;
+}
+
+public enum LauncherLotteryGroup
+{
+    Spinner,
+    Wheel,
+    Loot
+}
+
+public enum LauncherLotteryVisualStyle
+{
+    SlotMachine,
+    Wheel,
+    TreasureChest,
+    Crane,
+    Cultivator
+}
+
+/// <summary>
+/// One toast in the launcher's notification stack. Colours are hex strings bound by the view.
+/// </summary>
+public sealed class LauncherToastNotification
+{
+    public string KindLabel { get; init; } = string.Empty;
+    public string Title { get; init; } = string.Empty;
+    public string Message { get; init; } = string.Empty;
+    public string IconSource { get; init; } = string.Empty;
+    public string BackgroundColor { get; init; } = string.Empty;
+    public string BorderColor { get; init; } = string.Empty;
+    public IReadOnlyList<LauncherToastItemPreview> ItemPreviews { get; init; } = [];
+}
+
+public sealed class LauncherToastItemPreview
+{
+    /// <summary>
+    /// 0 when the reward is no catalogue item, such as a currency.
+    /// </summary>
+    public int ItemId { get; init; }
+    public string Name { get; init; } = string.Empty;
+    public string IconSource { get; init; } = string.Empty;
+    public string AmountText { get; init; } = string.Empty;
+}
+
+public enum PatchPlanKind
+{
+    VersionUpdate,
+    BootstrapInstall,
+    RestoreRepair,
+    UpdateRepair
+}
+
+/// <summary>
+/// How a patch plan is presented: its kind, the verb used in messages ("update", "install"...),
+/// the severity of its notice, its summary and guidance, and the counts reported with it.
+/// </summary>
+public sealed record PatchPlanAssessment(
+    PatchPlanKind Kind,
+    string ActionVerb,
+    string Severity,
+    string SummaryPrefix,
+    string Guidance,
+    int MissingEntries,
+    int PackMismatches);
+
+public static class PatchTransferDisplay
+{
+    /// <summary>
+    /// When any size is unknown, only the known part is shown, as a lower bound.
+    /// </summary>
+    public static string Estimate(PatchTransferEstimate estimate) => estimate.TotalBytes is { } total
+        ? $"Download: {Megabytes(total)}"
+        : $"Download: at least {Megabytes(estimate.KnownBytes)}";
+
+    public static string Progress(PatchApplyProgress update, string currentFile) =>
+        $"{update.Phase} {update.CompletedFiles:N0}/{update.TotalFiles:N0} files - {Megabytes(update.DownloadedBytes)} / {Megabytes(update.TotalBytes)} - {update.Percent:0}% - {currentFile}";
+
+    private static string Megabytes(long bytes) => $"{bytes / 1024d / 1024d:0.0} MB";
+}
+
+/// <summary>
+/// What the checkout page needs for one purchase. OfferTierId and CheckoutTitle are set for
+/// special offers only.
+/// </summary>
+public sealed class DonationCheckoutRequest
+{
+    public string Username { get; init; } = string.Empty;
+    public string AccessToken { get; init; } = string.Empty;
+    public int PriceUsd { get; init; }
+    public int CreditAmount { get; init; }
+    public string DeliveryMethod { get; init; } = string.Empty;
+    public string PreferredFundingSource { get; init; } = string.Empty;
+    public string PayPalCompleteUrl { get; init; } = string.Empty;
+    public int? OfferTierId { get; init; }
+    public string? CheckoutTitle { get; init; }
 }

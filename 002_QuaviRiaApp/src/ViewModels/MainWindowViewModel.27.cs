@@ -130,14 +130,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // one failing feed leaves its previous contents in place.
                 await Task.WhenAll(accountTask, shopTask, ordersTask);
                 var account = await accountTask;
-                // The final argument turns off network lookup only when the setting is explicitly
-                // true. Null counts as enabled.
+                // The network lookup is skipped only when the setting is explicitly true. Null
+                // counts as enabled.
                 var accountIdentity = await LoginIdentityEnrichment.TryAsync(
-                    _ => _classicApiService.GetAccountIdentitySummaryAsync(
-                        _settings,
-                        _classicAccessToken,
-                        !(_settings.DisableLoginNameEnrichmentNetwork == true),
-                        cancellationToken),
+                    _ => _settings.DisableLoginNameEnrichmentNetwork == true
+                        ? Task.FromResult<ClassicProfileIdentitySummary?>(null)
+                        : _classicApiService.GetProfileIdentityAsync(_settings, account.Username, cancellationToken),
                     cancellationToken);
                 ClassicApiService.ApplyProfileIdentity(account, accountIdentity);
                 LogAccountIdentityState("refresh", account, accountIdentity);

@@ -474,11 +474,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Special Offer Invoice Ready",
                 $"Opened a ${priceUsd:N0} invoice for {offer.DisplayTitle}.",
                 GetDonationCreditIconSource(normalizedDelivery),
-                new Optional<LauncherToastItemPreview>(BuildToastItemPreview(
+                [BuildToastItemPreview(
                     GetDonationCreditLabel(normalizedDelivery),
                     GetDonationCreditIconSource(normalizedDelivery),
                     creditAmount,
-                    0)));
+                    0)]);
         }
         catch (Exception ex)
         {
@@ -542,7 +542,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ? $"{result.CreditAmount:N0} {donationCreditLabel} added successfully."
                     : result.Message,
                 donationCreditIconSource,
-                new Optional<LauncherToastItemPreview>(BuildToastItemPreview(donationCreditLabel, donationCreditIconSource, Math.Max(1, result.CreditAmount), 0)));
+                [BuildToastItemPreview(donationCreditLabel, donationCreditIconSource, Math.Max(1, result.CreditAmount), 0)]);
             // Account summary and rewards are refreshed at the same time. Both helpers are the
             // Safe variants, so one failing is not expected to abort the other or reach the catch
             // below.
@@ -634,11 +634,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Crypto Invoice Ready",
                 $"Opened a ${selectedOffer.PriceUsd:N0} invoice for {selectedOffer.CreditAmount:N0} {GetDonationCreditLabel(SelectedDonationDeliveryMethod)}.",
                 GetDonationCreditIconSource(SelectedDonationDeliveryMethod),
-                new Optional<LauncherToastItemPreview>(BuildToastItemPreview(
+                [BuildToastItemPreview(
                     GetDonationCreditLabel(SelectedDonationDeliveryMethod),
                     GetDonationCreditIconSource(SelectedDonationDeliveryMethod),
                     selectedOffer.CreditAmount,
-                    0)));
+                    0)]);
         }
         catch (Exception ex)
         {
@@ -733,7 +733,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Game Delivery Complete",
                 message,
                 "Assets/Modules/jaden-icon.png",
-                new Optional<LauncherToastItemPreview>(BuildToastItemPreview("Jadens", "Assets/Modules/jaden-icon.png", amount, 0)));
+                [BuildToastItemPreview("Jadens", "Assets/Modules/jaden-icon.png", amount, 0)]);
 
             await SafeRefreshAccountSummaryAsync("Donation transfer", showExpiredSessionToast: true);
         }
@@ -840,7 +840,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Blood Lumen Transferred",
                 message,
                 "Assets/Modules/courier-icon.png",
-                new Optional<LauncherToastItemPreview>(BuildToastItemPreview("Blood Lumen", "Assets/Modules/blood-lumen.png", amount, 0)));
+                [BuildToastItemPreview("Blood Lumen", "Assets/Modules/blood-lumen.png", amount, 0)]);
 
             await SafeRefreshAccountSummaryAsync("Donation transfer", showExpiredSessionToast: true);
         }
