@@ -424,7 +424,7 @@ public sealed partial class MainWindowViewModel
     {
         _launcherUpdatePaused = false;
         AppendLauncherUpdateLog($"HandleLauncherUpdateAsync invoked. HasLauncherUpdate={HasLauncherUpdate}, Checking={IsCheckingLauncherUpdate}, Applying={IsApplyingLauncherUpdate}");
-        TrackRemoteEvent("launcher.update", "clicked", "info", "Launcher update action requested.", flush: false,
+        TrackRemoteEvent("launcher.update", "clicked", "info", "Launcher update action requested.", false,
             ("hasUpdate", HasLauncherUpdate));
 
         if (HasLauncherUpdate)
@@ -498,7 +498,7 @@ public sealed partial class MainWindowViewModel
                 AppendLauncherUpdateLog("Launcher update available: " + info.AvailableVersion);
                 LauncherUpdateStatus = "Launcher v" + info.AvailableVersion + " is ready.";
                 AddLog("Launcher update available: " + info.AvailableVersion);
-                TrackRemoteEvent("launcher.update", "available", "info", "Launcher update available: " + info.AvailableVersion + ".", flush: false,
+                TrackRemoteEvent("launcher.update", "available", "info", "Launcher update available: " + info.AvailableVersion + ".", false,
                     ("targetVersion", info.AvailableVersion));
                 return;
             }
@@ -580,7 +580,7 @@ public sealed partial class MainWindowViewModel
             var updateStarted = Stopwatch.StartNew();
             var lastTelemetry = TimeSpan.MinValue;
             string? lastTelemetryStage = null;
-            TrackRemoteEvent("launcher.update", "download-started", "info", "Launcher update download started.", flush: false,
+            TrackRemoteEvent("launcher.update", "download-started", "info", "Launcher update download started.", false,
                 ("targetVersion", LauncherUpdateInfo.AvailableVersion));
             var progress = new Progress<LauncherDownloadProgress>(download =>
             {
@@ -601,7 +601,7 @@ public sealed partial class MainWindowViewModel
                 {
                     lastTelemetryStage = phase;
                     lastTelemetry = updateStarted.Elapsed;
-                    TrackRemoteEvent("launcher.update", "download-progress", "info", "Launcher update progress.", flush: false,
+                    TrackRemoteEvent("launcher.update", "download-progress", "info", "Launcher update progress.", false,
                         ("targetVersion", LauncherUpdateInfo.AvailableVersion),
                         ("phase", phase),
                         ("bytes", download.BytesDownloaded),
@@ -667,7 +667,7 @@ public sealed partial class MainWindowViewModel
 
             LauncherUpdateStatus = "Restarting into launcher v" + LauncherUpdateInfo.AvailableVersion + "...";
             AddLog("Downloaded launcher update package: " + packagePath);
-            TrackRemoteEvent("launcher.update", "started", "info", "Launcher update handoff started for v" + LauncherUpdateInfo.AvailableVersion + ".", flush: false,
+            TrackRemoteEvent("launcher.update", "started", "info", "Launcher update handoff started for v" + LauncherUpdateInfo.AvailableVersion + ".", false,
                 ("targetVersion", LauncherUpdateInfo.AvailableVersion),
                 ("packagePath", packagePath));
             _launcherUpdateService.StartUpdater(updaterPath, packagePath, restartExecutablePath, AppContext.BaseDirectory, LauncherUpdateInfo.AvailableVersion);
@@ -692,7 +692,7 @@ public sealed partial class MainWindowViewModel
             LauncherUpdateStatus = "Launcher update paused. It will resume from this point next time.";
             AddLog(LauncherUpdateStatus);
             TrackRemoteEvent("launcher.update", "canceled", "info",
-                "Launcher update canceled with resumable partial package retained.", flush: false,
+                "Launcher update canceled with resumable partial package retained.", false,
                 ("targetVersion", LauncherUpdateInfo?.AvailableVersion));
         }
         catch (Exception ex)

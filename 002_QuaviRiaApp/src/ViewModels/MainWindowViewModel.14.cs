@@ -455,7 +455,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 deltaManifest,
                 SelectedInstall,
                 progress,
-                verifiedCompleteManifest: completeManifest);
+                completeManifest: completeManifest);
 
             PatchApplyStatus = plan.HasWork
                 ? $"Version update ready: {plan.ChangedFiles:N0} changed files need download."

@@ -262,7 +262,7 @@ namespace QuaviRia.App.ViewModels
                     _patchConfirmedByUpdatePrompt = true;
                     try
                     {
-                        await ApplyModernPatchAsync();
+                        await ApplyPatchAsync();
                     }
                     finally
                     {

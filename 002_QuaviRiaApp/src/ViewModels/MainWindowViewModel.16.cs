@@ -210,8 +210,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         string phase,
         string severity,
         string? message = null,
-        bool includeLogExcerpt = false,
-        params (string Key, object? Value)[] metadataPairs)
+        bool includeRecentLogs = false,
+        params (string Key, object? Value)[] properties)
     {
         // Preview sessions never send diagnostics.
         if (App.IsConnectedPreview)
@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var metadata = BuildDiagnosticMetadata(metadataPairs);
+        var metadata = BuildDiagnosticMetadata(properties);
         _remoteDiagnosticsService.Report(
             _settings,
             _classicAccessToken,
@@ -229,21 +229,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
             severity,
             message,
             metadata,
-            includeLogExcerpt);
+            includeRecentLogs);
     }
 
     private void TrackRemoteFailure(
         string eventName,
         Exception exception,
         string? message = null,
-        params (string Key, object? Value)[] metadataPairs)
+        params (string Key, object? Value)[] properties)
     {
         if (App.IsConnectedPreview)
         {
             return;
         }
 
-        var metadata = BuildDiagnosticMetadata(metadataPairs);
+        var metadata = BuildDiagnosticMetadata(properties);
         // The failure fields below are written after the caller's pairs, so they replace any
         // caller entries with the same key, ignoring case.
         metadata["exceptionType"] = exception.GetType().Name;

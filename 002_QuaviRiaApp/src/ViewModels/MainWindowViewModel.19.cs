@@ -417,7 +417,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // session.
         RememberCurrentAccount = false;
         StatusHeadline = "Live account preview — sign in. Purchases, claims, patching and client launch are disabled.";
-        await RefreshNativeModulesAsync();
+        await RefreshRealmStatusAsync();
     }
 
     public async Task<object?> GetUtilityPreviewSnapshotAsync()

@@ -362,7 +362,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         PlanPatchCommand = new AsyncRelayCommand(BuildModernPatchPlanAsync, CanUseSelectedInstall);
         // CanPatchClient is read through a lambda so each evaluation sees the current value rather
         // than one captured at construction.
-        ApplyPatchCommand = new AsyncRelayCommand(ApplyModernPatchAsync, () => CanPatchClient);
+        ApplyPatchCommand = new AsyncRelayCommand(ApplyPatchAsync, () => CanPatchClient);
         LaunchGameCommand = new AsyncRelayCommand(LaunchGameAsync, CanLaunchGame);
         LaunchOverlayCommand = new AsyncRelayCommand(LaunchOverlayAsync, CanUseSelectedInstall);
         LaunchPresenceCommand = new AsyncRelayCommand(LaunchPresenceAsync, CanUseSelectedInstall);
@@ -400,7 +400,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         ClaimDailyRewardCommand = new AsyncRelayCommand<ClassicDailyRewardDaySummary>(ClaimDailyRewardAsync);
         ClaimDailyQuestCommand = new AsyncRelayCommand<ClassicDailyQuestSummary>(ClaimDailyQuestAsync);
         CatchUpOneDailyRewardCommand = new AsyncRelayCommand(CatchUpOneDailyRewardAsync);
-        CatchUpAllDailyRewardsCommand = new AsyncRelayCommand(CatchUpAllDailyRewardsAsync);
+        CatchUpAllDailyRewardsCommand = new AsyncRelayCommand(TryAutoClaimDailyRewardsAsync);
         SpinWheelCommand = new AsyncRelayCommand(SpinWheelAsync);
         SelectRewardsCategoryCommand = new RelayCommand<string>(SelectRewardsCategory);
         ClaimAccountRewardCommand = new AsyncRelayCommand<ClassicAccountRewardSummary>(ClaimAccountRewardAsync);

@@ -335,7 +335,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // check.
         if (HasLauncherUpdate)
         {
-            await ApplyLauncherUpdateAsync();
+            await InstallLauncherUpdateAsync();
             return;
         }
 

@@ -168,7 +168,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Preflight runs on a worker thread so disk and permission probes do not freeze the UI. A
         // failed preflight is wrapped in an exception so it shares the failure message and support
         // codes with real apply errors.
-        var preflight = await Task.Run(() => PreflightPatchApply(planToApply));
+        var preflight = await Task.Run(() => _patchApplyService.CheckPreflight(planToApply));
         if (!preflight.IsReady)
         {
             var preflightException = new PatchPreflightException(preflight);
@@ -209,7 +209,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ReportPatchEstimateProgress(message);
                 }
             });
-            transferEstimate = await Task.Run(() => EstimatePatchTransferAsync(planToApply, estimateProgress));
+            transferEstimate = await Task.Run(() => _patchApplyService.EstimateTransferAsync(planToApply, estimateProgress));
         }
         catch (Exception ex)
         {

@@ -347,7 +347,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         QueuePresenceHelperStartup();
 
         await RunStartupStepAsync("launcher update check", () =>
-            CheckLauncherUpdateAsync(automatic: true),
+            CheckLauncherUpdateAsync(silentWhenUnconfigured: true),
             startupWatch);
         FlushQueuedRemoteDiagnostics();
         StatusHeadline = "Respawn launcher ready.";
@@ -412,7 +412,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // network check.
         if (!HasLauncherUpdate)
         {
-            await CheckLauncherUpdateAsync(automatic: false);
+            await CheckLauncherUpdateAsync(silentWhenUnconfigured: false);
         }
 
         if (HasLauncherUpdate)

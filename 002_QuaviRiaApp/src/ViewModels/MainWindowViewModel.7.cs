@@ -272,7 +272,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 });
             // The modules are refreshed only after a successful claim, so the UI reflects any
             // granted rewards.
-            await RefreshNativeModulesAsync();
+            await RefreshRealmStatusAsync();
         }
         catch (Exception ex)
         {
@@ -1075,7 +1075,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 });
             // The modules are refreshed only on success, so the order list drops the cancelled
             // order.
-            await RefreshNativeModulesAsync();
+            await RefreshRealmStatusAsync();
         }
         catch (Exception ex)
         {

@@ -68,7 +68,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // Any type other than "sell" (case-insensitive) is shown as a buy in the headline; the
             // raw type string is still what is sent to the API.
             StatusHeadline = string.Equals(type, "sell", StringComparison.OrdinalIgnoreCase) ? "Posting sell order..." : "Posting buy order...";
-            TrackRemoteEvent("market.order", "clicked", "info", $"Submitting {type} order.", extra:
+            TrackRemoteEvent("market.order", "clicked", "info", $"Submitting {type} order.", properties:
             [
                 ("type", type),
                 ("amount", amount),
@@ -79,7 +79,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             ]);
             var result = await _classicApiService.CreateMarketOrderAsync(_settings, _classicAccessToken, amount, price, type, name, anonymous);
             AddLog(result.Message);
-            TrackRemoteEvent("market.order", "completed", "info", result.Message, extra:
+            TrackRemoteEvent("market.order", "completed", "info", result.Message, properties:
             [
                 ("type", type),
                 ("amount", amount),
@@ -93,12 +93,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             // Native modules are refreshed even in preserveMode so balances and order lists
             // reflect the new order.
-            await RefreshNativeModulesAsync();
+            await RefreshRealmStatusAsync();
         }
         catch (Exception ex)
         {
             AddLog($"Market order failed: {ex.Message}");
-            TrackRemoteFailure("market.order", ex, $"Market order failed for {type}.", extra:
+            TrackRemoteFailure("market.order", ex, $"Market order failed for {type}.", properties:
             [
                 ("type", type),
                 ("amount", amount),
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             IsBusy = true;
             StatusHeadline = "Purchasing Battle Pass XP...";
-            TrackRemoteEvent("battle-pass.purchase-xp", "clicked", "info", "Battle Pass XP purchase requested.", extra:
+            TrackRemoteEvent("battle-pass.purchase-xp", "clicked", "info", "Battle Pass XP purchase requested.", properties:
             [
                 ("costBloodLumen", BattlePassSummary.BloodLumenCost),
                 ("xpPerPurchase", BattlePassSummary.XpPerPurchase)
@@ -170,7 +170,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             AddLog($"Purchased {purchasedXp:N0} Battle Pass XP.");
             // Cost shown after purchase comes from the possibly refreshed summary, falling back to
             // 10 and floored at 1, so it can differ from the cost tracked on the click event.
-            TrackRemoteEvent("battle-pass.purchase-xp", "completed", "info", $"Purchased {purchasedXp:N0} Battle Pass XP.", extra:
+            TrackRemoteEvent("battle-pass.purchase-xp", "completed", "info", $"Purchased {purchasedXp:N0} Battle Pass XP.", properties:
             [
                 ("xpPurchased", purchasedXp),
                 ("costBloodLumen", Math.Max(1, BattlePassSummary?.BloodLumenCost ?? 10))
@@ -209,7 +209,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             IsBusy = true;
             StatusHeadline = $"Claiming Battle Pass reward for level {reward.Level}...";
-            TrackRemoteEvent("battle-pass.claim", "clicked", "info", $"Battle Pass claim requested for level {reward.Level}.", extra:
+            TrackRemoteEvent("battle-pass.claim", "clicked", "info", $"Battle Pass claim requested for level {reward.Level}.", properties:
             [
                 ("level", reward.Level)
             ]);
@@ -219,7 +219,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var status = await _classicApiService.ClaimBattlePassRewardAsync(_settings, _classicAccessToken, reward.Level);
             BattlePassSummary = status ?? BattlePassSummary;
             AddLog($"Claimed Battle Pass reward for level {reward.Level}.");
-            TrackRemoteEvent("battle-pass.claim", "completed", "info", $"Claimed Battle Pass reward for level {reward.Level}.", extra:
+            TrackRemoteEvent("battle-pass.claim", "completed", "info", $"Claimed Battle Pass reward for level {reward.Level}.", properties:
             [
                 ("level", reward.Level)
             ]);
@@ -241,7 +241,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (IsBattlePassClaimBlockedMessage(ex.Message))
             {
                 AddLog($"Battle Pass reward claim blocked for level {reward.Level}: {ex.Message}");
-                TrackRemoteEvent("battle-pass.claim", "blocked", "warning", ex.Message, true, extra:
+                TrackRemoteEvent("battle-pass.claim", "blocked", "warning", ex.Message, true, properties:
                 [
                     ("level", reward.Level)
                 ]);
@@ -251,7 +251,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             AddLog($"Battle Pass reward claim failed for level {reward.Level}: {ex.Message}");
-            TrackRemoteFailure("battle-pass.claim", ex, $"Battle Pass claim failed for level {reward.Level}.", extra:
+            TrackRemoteFailure("battle-pass.claim", ex, $"Battle Pass claim failed for level {reward.Level}.", properties:
             [
                 ("level", reward.Level)
             ]);
@@ -286,7 +286,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             IsBusy = true;
             StatusHeadline = $"Claiming {claimableRewards.Count:N0} Battle Pass rewards...";
-            TrackRemoteEvent("battle-pass.claim-all", "clicked", "info", $"Battle Pass claim-all requested for {claimableRewards.Count:N0} rewards.", extra:
+            TrackRemoteEvent("battle-pass.claim-all", "clicked", "info", $"Battle Pass claim-all requested for {claimableRewards.Count:N0} rewards.", properties:
             [
                 ("claimableCount", claimableRewards.Count)
             ]);
@@ -313,7 +313,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             AddLog(string.IsNullOrWhiteSpace(result.Message)
                 ? $"Claimed {result.ClaimedCount:N0} Battle Pass rewards."
                 : result.Message);
-            TrackRemoteEvent("battle-pass.claim-all", "completed", "info", $"Claimed {result.ClaimedCount:N0} Battle Pass rewards.", extra:
+            TrackRemoteEvent("battle-pass.claim-all", "completed", "info", $"Claimed {result.ClaimedCount:N0} Battle Pass rewards.", properties:
             [
                 ("claimedCount", result.ClaimedCount)
             ]);
@@ -369,7 +369,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // whatever the outcome.
             quest.IsClaiming = true;
             StatusHeadline = $"Claiming {quest.Name}...";
-            TrackRemoteEvent("daily-quest.claim", "clicked", "info", $"Daily quest claim requested for {quest.Name}.", extra:
+            TrackRemoteEvent("daily-quest.claim", "clicked", "info", $"Daily quest claim requested for {quest.Name}.", properties:
             [
                 ("questKey", quest.Key),
                 ("questName", quest.Name)
@@ -377,7 +377,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             UiSoundService.Shared.PlayRewardClaim();
             var result = await _classicApiService.ClaimDailyQuestAsync(_settings, _classicAccessToken, quest.Key);
             AddLog(result);
-            TrackRemoteEvent("daily-quest.claim", "completed", "info", result, extra:
+            TrackRemoteEvent("daily-quest.claim", "completed", "info", result, properties:
             [
                 ("questKey", quest.Key),
                 ("questName", quest.Name)
@@ -398,7 +398,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex)
         {
             AddLog($"Daily quest claim failed for {quest.Name}: {ex.Message}");
-            TrackRemoteFailure("daily-quest.claim", ex, $"Daily quest claim failed for {quest.Name}.", extra:
+            TrackRemoteFailure("daily-quest.claim", ex, $"Daily quest claim failed for {quest.Name}.", properties:
             [
                 ("questKey", quest.Key),
                 ("questName", quest.Name)
@@ -534,13 +534,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
             IsBusy = true;
             IsStackingStash = true;
             StatusHeadline = "Stacking selected stash items...";
-            TrackRemoteEvent("stash.stack", "clicked", "info", "Stash stack requested.", extra:
+            TrackRemoteEvent("stash.stack", "clicked", "info", "Stash stack requested.", properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);
             var result = await _classicApiService.StackStashItemsAsync(_settings, _classicAccessToken, SelectedStashItems.Select(item => item.Id).ToArray());
             AddLog(string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items stacked." : result.Message);
-            TrackRemoteEvent("stash.stack", "completed", "info", string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items stacked." : result.Message, extra:
+            TrackRemoteEvent("stash.stack", "completed", "info", string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items stacked." : result.Message, properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);
@@ -552,7 +552,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex)
         {
             AddLog($"Stash stack failed: {ex.Message}");
-            TrackRemoteFailure("stash.stack", ex, "Stash stack failed.", extra:
+            TrackRemoteFailure("stash.stack", ex, "Stash stack failed.", properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);
@@ -582,13 +582,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
             IsBusy = true;
             IsSplittingStash = true;
             StatusHeadline = "Splitting selected stash stacks...";
-            TrackRemoteEvent("stash.split", "clicked", "info", "Stash split requested.", extra:
+            TrackRemoteEvent("stash.split", "clicked", "info", "Stash split requested.", properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);
             var result = await _classicApiService.SplitStashItemsAsync(_settings, _classicAccessToken, SelectedStashItems.Select(item => item.Id).ToArray());
             AddLog(string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items split." : result.Message);
-            TrackRemoteEvent("stash.split", "completed", "info", string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items split." : result.Message, extra:
+            TrackRemoteEvent("stash.split", "completed", "info", string.IsNullOrWhiteSpace(result.Message) ? "Selected stash items split." : result.Message, properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);
@@ -598,7 +598,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex)
         {
             AddLog($"Stash split failed: {ex.Message}");
-            TrackRemoteFailure("stash.split", ex, "Stash split failed.", extra:
+            TrackRemoteFailure("stash.split", ex, "Stash split failed.", properties:
             [
                 ("selectedCount", StashSelectedCount)
             ]);

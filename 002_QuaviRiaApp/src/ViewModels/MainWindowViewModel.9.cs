@@ -279,7 +279,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         TrackRemoteEvent("launcher.logout", "completed", "info", "Cleared launcher account session.");
         RefreshRememberedAccountMarkers();
         NotifyActionCommands();
-        await RefreshNativeModulesAsync();
+        await RefreshRealmStatusAsync();
         IsBusy = false;
     }
 
@@ -458,12 +458,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
             else
             {
-                await RefreshNativeModulesAsync();
+                await RefreshRealmStatusAsync();
                 await RefreshSelectedInstallRuntimeStateAsync();
             }
 
             AddLog("Automatic launcher refresh completed.");
-            await CheckLauncherUpdateAsync(silent: true);
+            await CheckLauncherUpdateAsync(silentWhenUnconfigured: true);
             await AutoApplyLauncherUpdateIfAvailableAsync("Periodic refresh");
             // No client update prompt while a launcher update is pending, since the launcher
             // update applies first.
@@ -719,7 +719,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     return;
                 }
 
-                await ApplyModernPatchAsync();
+                await ApplyPatchAsync();
                 await EnsureFreshClientStateAsync(forcePatchPlanRefresh: false);
                 // If the patch failed or the client is still outdated or unhealthy afterwards, the
                 // launch stops without a message here.
@@ -745,7 +745,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                     if (PatchPlan?.HasWork == true)
                     {
-                        await ApplyModernPatchAsync();
+                        await ApplyPatchAsync();
                     }
 
                     await EnsureFreshClientStateAsync(forcePatchPlanRefresh: true);
