@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel
     {
         try
         {
-            await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername, logFailure: false);
+            await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername);
             await StartPresenceHelperAsync(logWhenAlreadyRunning: false);
         }
         catch (Exception ex)
@@ -67,7 +67,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        await EnsureLauncherSupportFilesAsync();
+        await EnsureLauncherSupportFilesAsync(false);
         if (SelectedInstall is null)
         {
             var refreshedInstalls = await _gameDiscoveryService.DiscoverAsync(
@@ -145,7 +145,7 @@ public sealed partial class MainWindowViewModel
 
         // The session is synced before the helper starts, so the helper reads the current account
         // on its first run rather than the previous one.
-        await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername, logFailure: false);
+        await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername);
 
         var args = $"--process \"{_settings.ProcessName}\" " +
                    $"--gameRoot \"{SelectedInstall.RootPath}\" " +
@@ -324,8 +324,12 @@ public sealed partial class MainWindowViewModel
                         ("quickExit", quickExit),
                         ("runtimeSeconds", Math.Round(runtime.TotalSeconds, 2)),
                         ("startedAtUtc", startedAtUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture)),
-                        ("finishedAtUtc", exitedAtUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture))),
-                    flush: quickExit || exitCode != 0);
+                        ("finishedAtUtc", exitedAtUtc.ToString("O", System.Globalization.CultureInfo.InvariantCulture))));
+                // A quick or failed exit is sent at once with anything still queued.
+                if (quickExit || exitCode != 0)
+                {
+                    _remoteDiagnosticsService.FlushQueuedReports(_settings, accessToken);
+                }
             }
             catch (Exception ex)
             {
@@ -340,8 +344,8 @@ public sealed partial class MainWindowViewModel
                     "observe-failed",
                     "error",
                     "Failed to observe game process exit.",
-                    metadata,
-                    flush: true);
+                    metadata);
+                _remoteDiagnosticsService.FlushQueuedReports(_settings, accessToken);
             }
             finally
             {

@@ -101,13 +101,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (syncPresence)
         {
-            await SyncPresenceSessionAsync(refreshedAccount.Username, animateLogin: false);
+            await SyncPresenceSessionAsync(refreshedAccount.Username);
         }
 
         return refreshedAccount;
     }
 
-    private async Task SafeRefreshAccountSummaryAsync(string context, bool syncPresence = true)
+    private async Task SafeRefreshAccountSummaryAsync(string context, bool syncPresence = true, bool showExpiredSessionToast = false)
     {
         try
         {
@@ -119,6 +119,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex)
         {
             AddLog($"{context} account refresh failed: {ex.Message}");
+            // Callers whose balance just changed on the server ask for a visible notice, since
+            // a refresh that fails there most often means the session has expired.
+            if (showExpiredSessionToast)
+            {
+                ShowWarningToast(context, "Your balance could not be refreshed. If your session expired, sign in again.");
+            }
         }
     }
 
@@ -741,12 +747,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IEnumerable<LauncherToastItemPreview>? itemPreviews = null)
     {
         EnqueueToast(
-            kind: "Success",
+            kindLabel: "Success",
             title: title,
             message: message,
             iconSource: iconSource,
-            accent: "#173326",
-            progressBrushHex: "#5FD19B",
+            backgroundColor: "#173326",
+            borderColor: "#5FD19B",
             itemPreviews: itemPreviews);
     }
 }

@@ -300,7 +300,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         return NormalizeServerProfileCode(serverProfileCode) + ":" + NormalizeClientLocaleCode(localeCode);
     }
 
-    private async Task EnsureFreshClientStateAsync(bool force = false)
+    private async Task EnsureFreshClientStateAsync(bool forcePatchPlanRefresh = false)
     {
         if (SelectedInstall is null)
         {
@@ -309,13 +309,13 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // Unless forced, a refresh within 30 seconds of the last one is skipped so repeated calls
         // do not rescan the install.
-        if (!force &&
+        if (!forcePatchPlanRefresh &&
             DateTimeOffset.UtcNow - _lastClientStateRefreshUtc < TimeSpan.FromSeconds(30))
         {
             return;
         }
 
-        await RefreshInstallDetailAsync(pruneMissingRecords: false);
+        await RefreshInstallDetailAsync(includePatchPlan: false);
     }
 
     private async Task<PatchPlan?> TryBuildFastVersionUpdatePlanAsync()

@@ -933,11 +933,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Shop Delivery Sent", 
                 $"{Math.Max(1, item.Amount) * quantity:N0}x {item.Name} sent to {SelectedShopRole.Name}.",
                 item.IconUrl,
-                BuildToastItemPreview(item.Name, item.IconUrl, Math.Max(1, item.Amount) * quantity, item.ItemDbId));
+                [BuildToastItemPreview(item.Name, item.IconUrl, Math.Max(1, item.Amount) * quantity, item.ItemDbId)]);
             // The account and the catalog refresh in parallel after a delivery, because balances
             // and stock may both have changed.
             await Task.WhenAll(
-                SafeRefreshAccountSummaryAsync("Shop purchase", force: true),
+                SafeRefreshAccountSummaryAsync("Shop purchase"),
                 SafeRefreshShopCatalogAsync("Shop purchase"));
         }
         catch (Exception ex)

@@ -1023,7 +1023,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             SellOrderPrice,
             SellOrderName,
             SellOrderAnonymous,
-            matchExisting: false);
+            preserveMode: false);
     }
 
     private async Task SubmitBuyOrderAsync()
@@ -1034,7 +1034,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             BuyOrderPrice,
             BuyOrderName,
             BuyOrderAnonymous,
-            matchExisting: false);
+            preserveMode: false);
     }
 
     private async Task CancelMarketOrderAsync(ClassicMarketOrderSummary? order)
@@ -1124,6 +1124,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
             order.Price,
             string.Empty,
             false,
-            matchExisting: true);
+            preserveMode: true);
     }
 }

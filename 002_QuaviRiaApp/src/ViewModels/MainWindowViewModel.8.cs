@@ -179,7 +179,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Battle Pass XP Added",
                 $"{purchasedXp:N0} XP purchased for {Math.Max(1, BattlePassSummary?.BloodLumenCost ?? 10):N0} Blood Lumen.",
                 "Assets/Modules/blood-lumen.png",
-                BuildToastItemPreview("Battle Pass XP", "Assets/Modules/blood-lumen.png", purchasedXp, 0));
+                [BuildToastItemPreview("Battle Pass XP", "Assets/Modules/blood-lumen.png", purchasedXp, 0)]);
         }
         catch (Exception ex)
         {
@@ -389,10 +389,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 quest.Name,
                 $"+{Math.Max(0, quest.RewardAmount):N0} {quest.CurrencyLabel} added from daily quests.",
                 string.Equals(quest.RewardCurrency, "lumen", StringComparison.OrdinalIgnoreCase) ? "Assets/Modules/lumen.png" : quest.IconSource,
-                BuildToastItemPreview(quest.CurrencyLabel + " Reward", string.Equals(quest.RewardCurrency, "lumen", StringComparison.OrdinalIgnoreCase) ? "Assets/Modules/lumen.png" : quest.IconSource, quest.RewardAmount, 0));
+                [BuildToastItemPreview(quest.CurrencyLabel + " Reward", string.Equals(quest.RewardCurrency, "lumen", StringComparison.OrdinalIgnoreCase) ? "Assets/Modules/lumen.png" : quest.IconSource, quest.RewardAmount, 0)]);
             // Account and quest refreshes run in parallel; both use the Safe wrappers.
             await Task.WhenAll(
-                SafeRefreshAccountSummaryAsync("Daily quest", forceRefresh: true),
+                SafeRefreshAccountSummaryAsync("Daily quest"),
                 SafeRefreshDailyQuestsAsync("Daily quest"));
         }
         catch (Exception ex)

@@ -19,7 +19,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// for the selected install, then publishes them together. Only one run is in flight at a time;
     /// calls that arrive meanwhile are folded into a single follow-up run.
     /// </summary>
-    private async System.Threading.Tasks.Task RefreshInstallDetailAsync(bool includePatchPlan = true)
+    private async System.Threading.Tasks.Task RefreshInstallDetailAsync(bool includePatchPlan = true, bool refreshPresence = true)
     {
         if (SelectedInstall is null)
         {
@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ? await _patchPlanService.BuildAsync(effectiveSettings, selectedInstall, patchPlanProgress)
                 : null;
             var healthCheck = await _gameHealthService.CheckAsync(selectedInstall);
-            var presenceSnapshot = await _presenceSnapshotService.CaptureAsync(selectedInstall, _settings.ProcessName);
+            var presenceSnapshot = refreshPresence ? await _presenceSnapshotService.CaptureAsync(selectedInstall, _settings.ProcessName) : PresenceSnapshot;
             // The anchor quick check runs only on light refreshes while no game process is
             // running. A full verify already builds a patch plan, and a running client may hold
             // files open or be mid-write.
@@ -277,7 +277,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         StatusHeadline = "Signed out.";
         AddLog("Cleared launcher account session.");
         TrackRemoteEvent("launcher.logout", "completed", "info", "Cleared launcher account session.");
-        RefreshRememberedAccountMarkers();
+        RefreshRememberedAccountMarkers(null);
         NotifyActionCommands();
         await RefreshRealmStatusAsync();
         IsBusy = false;
@@ -706,7 +706,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 IsClientOutdated)
             {
                 var result = LauncherDialog.Show(
-                    BuildClientUpdateOrRepairPrompt(includeLaunchHint: true),
+                    BuildClientUpdateOrRepairPrompt(beforePlay: true),
                     BuildClientUpdateOrRepairPromptTitle(),
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Question);
