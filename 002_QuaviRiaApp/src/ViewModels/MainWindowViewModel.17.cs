@@ -439,7 +439,7 @@ namespace QuaviRia.App.ViewModels
                     () => Volatile.Read(ref gameLoginEpoch) == epoch,
                     cancellation.Token,
                     forceLogin);
-                AddLog(result == GameLoginHandoffResult.Delivered
+                AddLog(result == GameLoginHandoffResult.Submitted
                     ? "Game login: submitted once; authentication result remains in the game."
                     : "Game login: handoff ended at normal login; no automatic retry.");
             }
