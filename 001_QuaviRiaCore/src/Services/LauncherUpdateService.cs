@@ -111,7 +111,7 @@ public sealed class LauncherUpdateService
             var total = response.Content.Headers.ContentLength + existing;
             var done = existing;
             var watch = Stopwatch.StartNew();
-            var lastReport = TimeSpan.MinValue;
+            var lastReport = -TimeSpan.FromSeconds(1);
             await using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
             await using (var output = new FileStream(partialPath, resuming ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
             {
