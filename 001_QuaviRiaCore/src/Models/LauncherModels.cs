@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using QuaviRia.Core.Infrastructure;
 
 namespace QuaviRia.Core.Models;
 
@@ -417,8 +418,8 @@ public sealed class LauncherSettings
     public string UiLanguage { get; set; } = "en";
     public string PrimaryClientLocaleCode { get; set; } = "en";
     public double? UiMusicVolume { get; set; }
-    public string WebsiteBaseUrl { get; set; } = "https://lanlevex.gg/games/jade-dynasty";
-    public string BackendBaseUrl { get; set; } = "https://lanlevex.gg/api/v1/launcher";
+    public string WebsiteBaseUrl { get; set; } = RespawnBrand.WebsiteBaseUrl;
+    public string BackendBaseUrl { get; set; } = RespawnBrand.BackendBaseUrl;
     public string ProcessName { get; set; } = "elementclient";
     public string OverlayDefaultRoute { get; set; } = "/account/";
     public string LauncherHomeRoute { get; set; } = "/";
@@ -426,27 +427,27 @@ public sealed class LauncherSettings
     public string DiscordLargeImageKey { get; set; } = "respawn-logo";
     public string DiscordWebsiteButtonLabel { get; set; } = "Go to Website";
     public string DiscordSecondaryButtonLabel { get; set; } = "Join our Discord";
-    public string DiscordSecondaryButtonUrl { get; set; } = "https://lanlevex.gg";
+    public string DiscordSecondaryButtonUrl { get; set; } = RespawnBrand.SiteRoot;
     public bool PauseBackgroundWhenInactive { get; set; } = true;
     public double UiSoundVolume { get; set; } = DefaultUiSoundVolume;
     public bool UiMusicEnabled { get; set; } = true;
-    public string JsonManifestUrl { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/en/manifest.json";
-    public string JsonVersionUrl { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/en/version.json";
+    public string JsonManifestUrl { get; set; } = RespawnBrand.ClientManifestUrl;
+    public string JsonVersionUrl { get; set; } = RespawnBrand.ClientVersionUrl;
     public string? JsonManifestUrlMain { get; set; }
     public string? JsonVersionUrlMain { get; set; }
     public string? JsonManifestUrlMainRu { get; set; }
     public string? JsonVersionUrlMainRu { get; set; }
-    public string JsonManifestUrlRu { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/zh/manifest.json";
-    public string JsonVersionUrlRu { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/zh/version.json";
-    public string JsonManifestUrlRussian { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/ru/manifest.json";
-    public string JsonVersionUrlRussian { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/ru/version.json";
-    public string JsonManifestUrlVietnamese { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/vi/manifest.json";
-    public string JsonVersionUrlVietnamese { get; set; } = "https://lanlevex.gg/downloads/jade-dynasty/client/vi/version.json";
+    public string JsonManifestUrlRu { get; set; } = RespawnBrand.ClientManifestUrlZh;
+    public string JsonVersionUrlRu { get; set; } = RespawnBrand.ClientVersionUrlZh;
+    public string JsonManifestUrlRussian { get; set; } = RespawnBrand.ClientManifestUrlRu;
+    public string JsonVersionUrlRussian { get; set; } = RespawnBrand.ClientVersionUrlRu;
+    public string JsonManifestUrlVietnamese { get; set; } = RespawnBrand.ClientManifestUrlVi;
+    public string JsonVersionUrlVietnamese { get; set; } = RespawnBrand.ClientVersionUrlVi;
     public string? JsonManifestUrlHighRate { get; set; }
     public string? JsonVersionUrlHighRate { get; set; }
     public string? JsonManifestUrlHighRateRu { get; set; }
     public string? JsonVersionUrlHighRateRu { get; set; }
-    public string LauncherUpdateManifestUrl { get; set; } = "https://lanlevex.gg/downloads/launcher/stable/version.json";
+    public string LauncherUpdateManifestUrl { get; set; } = RespawnBrand.LauncherUpdateManifestUrl;
     public string LauncherReleaseChannel { get; set; } = "stable";
     public List<string> MirrorBaseUrls { get; set; } = new();
 }

@@ -185,7 +185,7 @@ public sealed class ClassicApiService
         // The request is clamped to 1–50 rows. For example, limit 1 and offset 2 requests 3 rows
         // and returns the third. When limit plus offset exceeds 50, fewer rows than asked can come
         // back.
-        var url = $"https://studio.example/api/v1/launcher/news/?kind=all&limit={Math.Clamp(limit + Math.Max(0, offset), 1, 50)}";
+        var url = $"{RespawnBrand.LauncherNewsUrl}?kind=all&limit={Math.Clamp(limit + Math.Max(0, offset), 1, 50)}";
         var response = await SendJsonAsync(url, HttpMethod.Get, null, null, cancellationToken);
         // A response without a data array yields an empty list rather than an error.
         var data = response["data"] as JArray ?? [];
@@ -1664,7 +1664,7 @@ public sealed class ClassicApiService
         // A blank website base URL falls back to the built-in site address. A trailing slash on a
         // configured base is removed before joining.
         var baseUrl = string.IsNullOrWhiteSpace(settings.WebsiteBaseUrl)
-            ? "https://studio.example/games/jade-dynasty"
+            ? RespawnBrand.WebsiteBaseUrl
             : settings.WebsiteBaseUrl.TrimEnd('/');
         // Each path segment is escaped on its own, so spaces in folder names stay valid: "profile
         // pictures" becomes "profile%20pictures". Backslashes are treated as separators, and empty

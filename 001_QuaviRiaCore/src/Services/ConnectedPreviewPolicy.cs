@@ -1,3 +1,5 @@
+using QuaviRia.Core.Infrastructure;
+
 namespace QuaviRia.Core.Services;
 
 public static class ConnectedPreviewPolicy
@@ -16,12 +18,12 @@ public static class ConnectedPreviewPolicy
         {
             // The account POST is allowed only with an empty body, and login is the only other
             // POST.
-            return string.Equals(path, "https://respawnstudios.gg/api/v1/launcher/auth/login/", StringComparison.OrdinalIgnoreCase)
-                || (string.Equals(path, "https://respawnstudios.gg/api/v1/launcher/account/", StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(bodyJson));
+            return string.Equals(path, RespawnBrand.LauncherLoginUrl, StringComparison.OrdinalIgnoreCase)
+                || (string.Equals(path, RespawnBrand.LauncherAccountUrl, StringComparison.OrdinalIgnoreCase) && string.IsNullOrEmpty(bodyJson));
         }
 
         return method == HttpMethod.Get
-            && (string.Equals(path, "https://respawnstudios.gg/api/v1/news/", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(path, "https://respawnstudios.gg/api/v1/launcher/news/", StringComparison.OrdinalIgnoreCase));
+            && (string.Equals(path, RespawnBrand.NewsApiUrl, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(path, RespawnBrand.LauncherNewsUrl, StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -237,8 +237,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         return uri.Scheme == Uri.UriSchemeHttps &&
                uri.IsDefaultPort &&
-               (uri.Host.Equals("launcher-portal.example", StringComparison.OrdinalIgnoreCase) ||
-                uri.Host.Equals("www.launcher-portal.example", StringComparison.OrdinalIgnoreCase)) &&
+               (uri.Host.Equals(new Uri(QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot).Host, StringComparison.OrdinalIgnoreCase) ||
+                uri.Host.Equals("www." + new Uri(QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot).Host, StringComparison.OrdinalIgnoreCase)) &&
                !uri.AbsolutePath.StartsWith("/downloads/", StringComparison.OrdinalIgnoreCase);
     }
 
@@ -301,9 +301,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // With no embedded panel, only https URLs under the portal root are handed to the shell.
         // Everything else is logged and dropped.
         if (uri.Scheme != Uri.UriSchemeHttps ||
-            !uri.AbsoluteUri.StartsWith("https://launcher-portal.example/", StringComparison.OrdinalIgnoreCase))
+            !uri.AbsoluteUri.StartsWith(QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot + "/", StringComparison.OrdinalIgnoreCase))
         {
-            AddLog($"Blocked navigation outside https://launcher-portal.example: {uri}");
+            AddLog($"Blocked navigation outside {QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot}: {uri}");
             return;
         }
 
@@ -404,8 +404,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     private void ApplyInputsToSettings()
     {
-        _settings.WebsiteBaseUrl = NormalizeUrl(WebsiteBaseUrlInput, "https://launcher-portal.example/games/jade-dynasty");
-        _settings.BackendBaseUrl = NormalizeUrl(BackendBaseUrlInput, "https://launcher-portal.example/api/v1/launcher");
+        _settings.WebsiteBaseUrl = NormalizeUrl(WebsiteBaseUrlInput, QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl);
+        _settings.BackendBaseUrl = NormalizeUrl(BackendBaseUrlInput, QuaviRia.Core.Infrastructure.RespawnBrand.BackendBaseUrl);
         _settings.DiscordApplicationId = DiscordApplicationIdInput.Trim();
         _settings.JsonManifestUrl = NormalizeOptionalUrl(JsonManifestUrlInput);
         _settings.JsonVersionUrl = NormalizeOptionalUrl(JsonVersionUrlInput);
@@ -494,14 +494,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
     {
         return NormalizeUrl(
             GetLauncherServerProfile(serverProfileCode)?.WebsiteUrl ?? GetDefaultWebsiteBaseUrl(serverProfileCode),
-            "https://launcher-portal.example/games/jade-dynasty");
+            QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl);
     }
 
     private string GetSelectedBackendBaseUrl(string? serverProfileCode)
     {
         return NormalizeUrl(
             GetLauncherServerProfile(serverProfileCode)?.BackendUrl ?? GetDefaultBackendBaseUrl(serverProfileCode),
-            "https://launcher-portal.example/api/v1/launcher");
+            QuaviRia.Core.Infrastructure.RespawnBrand.BackendBaseUrl);
     }
 
     /// <summary>

@@ -387,12 +387,12 @@ namespace QuaviRia.App.ViewModels
 
         private static string GetDefaultWebsiteBaseUrl(string? serverProfileCode)
         {
-            return "https://launcher-portal.example/games/jade-dynasty";
+            return RespawnBrand.WebsiteBaseUrl;
         }
 
         private static string GetDefaultBackendBaseUrl(string? serverProfileCode)
         {
-            return "https://launcher-portal.example/api/v1/launcher";
+            return RespawnBrand.BackendBaseUrl;
         }
 
         private static string GetPresenceGameTitle(string? serverProfileCode)
@@ -819,7 +819,7 @@ namespace QuaviRia.App.ViewModels
             if (normalized.Contains("DNS issue detected", StringComparison.OrdinalIgnoreCase)
                 || normalized.Contains("No such host is known", StringComparison.OrdinalIgnoreCase))
             {
-                return "DNS issue detected. Windows could not resolve launcher-portal.example, so login is temporarily unavailable. Try again in a moment.";
+                return $"DNS issue detected. Windows could not resolve {new Uri(RespawnBrand.SiteRoot).Host}, so login is temporarily unavailable. Try again in a moment.";
             }
 
             // Credential failures and any message with "401" are checked before the HTML and 500

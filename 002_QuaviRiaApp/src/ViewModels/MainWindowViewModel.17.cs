@@ -213,7 +213,7 @@ namespace QuaviRia.App.ViewModels
                 }
 
                 return QuaviRia.App.Identity.LauncherIdentityCatalog.BuildProfilePictureUrl(
-                    "https://studio.example/games/jade-dynasty",
+                    QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl,
                     account.SelectedPicture);
             }
 
@@ -241,7 +241,7 @@ namespace QuaviRia.App.ViewModels
                 : borderValue.Trim();
 
             return QuaviRia.App.Identity.LauncherIdentityCatalog.BuildBorderUrl(
-                "https://studio.example/games/jade-dynasty",
+                QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl,
                 value);
         }
 

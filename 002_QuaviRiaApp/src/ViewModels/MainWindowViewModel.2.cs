@@ -421,8 +421,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The home route is read from _settings when the command runs, not now, so a settings
         // change after construction is honoured.
         NavigateHomeCommand = new RelayCommand(() => RequestNavigate(_settings.LauncherHomeRoute));
-        NavigateAccountCommand = new RelayCommand(() => RequestNavigate("https://games-portal.example/games/jade-dynasty/account/"));
-        NavigateRegisterCommand = new RelayCommand(() => RequestNavigate("https://games-portal.example/games/jade-dynasty/register/"));
+        NavigateAccountCommand = new RelayCommand(() => RequestNavigate(QuaviRia.Core.Infrastructure.RespawnBrand.AccountUrl));
+        NavigateRegisterCommand = new RelayCommand(() => RequestNavigate(QuaviRia.Core.Infrastructure.RespawnBrand.RegisterUrl));
         // Relative routes are resolved by the navigation handler against the website base; the
         // launcher=1 query marks the request as coming from the launcher.
         NavigateShopCommand = new RelayCommand(() => RequestNavigate("/account/shop?launcher=1"));
