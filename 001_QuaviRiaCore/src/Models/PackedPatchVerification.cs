@@ -6,6 +6,9 @@ namespace QuaviRia.Core.Models;
 
 public sealed class PackedBridgeException : InvalidOperationException
 {
+    public PackedBridgeException(string message, string outcome, int exitCode)
+        : base(message) => (Outcome, ExitCode) = (outcome, exitCode);
+
     public string Outcome { get; } = "unknown_failure";
 
     public int ExitCode { get; }

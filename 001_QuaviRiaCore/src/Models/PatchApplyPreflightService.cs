@@ -28,5 +28,8 @@ public sealed class PatchApplyPreflightResult
 
 public sealed class PatchPreflightException : InvalidOperationException
 {
+    public PatchPreflightException(PatchApplyPreflightResult result)
+        : base(result.ErrorMessage ?? "The client update could not start.") => Result = result;
+
     public PatchApplyPreflightResult Result { get; }
 }

@@ -7,6 +7,25 @@ namespace QuaviRia.Core.Services;
 
 internal static class PackedArchiveWriteCapacity
 {
+    /// <summary>
+    /// True when the archive cannot take the given members in place: it is missing, its footer is
+    /// not the current signature (131075), or its 32-bit offsets would overflow. Unknown sizes
+    /// count as zero.
+    /// </summary>
+    public static bool NeedsRebase(string archivePath, IEnumerable<long?> sizes)
+    {
+        if (!File.Exists(archivePath))
+            return true;
+        using var archive = Open(archivePath);
+        if (archive.Length < 8)
+            return true;
+        archive.Seek(-4, SeekOrigin.End);
+        Span<byte> signature = stackalloc byte[4];
+        archive.ReadExactly(signature);
+        return System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(signature) != 131075
+            || archive.Length + sizes.Sum(size => size ?? 0) > uint.MaxValue;
+    }
+
     private static FileStream Open(string path)
     {
         // The attribute check follows the path itself, so a redirected archive is refused here and

@@ -20,8 +20,8 @@ public sealed class VerifiedFileIndex
     private readonly Dictionary<string, Entry> _records;
     private readonly object _sync = new();
     /// <summary>
-    /// Set only when a record is actually removed, so removing an unknown path leaves the index
-    /// unchanged.
+    /// Set when a record is written or actually removed, so removing an unknown path leaves the
+    /// index unchanged.
     /// </summary>
     private bool _dirty;
 
@@ -55,6 +55,43 @@ public sealed class VerifiedFileIndex
         }
 
         return new VerifiedFileIndex(path, new Dictionary<string, Entry>(StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>The recorded hash, while the file keeps the size and write time it had then.</summary>
+    public string? TryGetKnownHash(string relativePath, string targetPath)
+    {
+        var file = new FileInfo(targetPath);
+        lock (_sync)
+            return file.Exists && _records.TryGetValue(relativePath, out var entry) && entry.Size == file.Length && entry.WriteTicksUtc == file.LastWriteTimeUtc.Ticks
+                ? entry.Hash
+                : null;
+    }
+
+    public void Record(string relativePath, string targetPath, string hash)
+    {
+        var file = new FileInfo(targetPath);
+        lock (_sync)
+        {
+            _records[relativePath] = new Entry { Size = file.Length, WriteTicksUtc = file.LastWriteTimeUtc.Ticks, Hash = hash };
+            _dirty = true;
+        }
+    }
+
+    public void Save()
+    {
+        lock (_sync)
+        {
+            if (!_dirty)
+                return;
+            try
+            {
+                File.WriteAllText(_path, JsonConvert.SerializeObject(new Document { Files = _records }));
+                _dirty = false;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
     }
 
     public void Forget(string relativePath)
