@@ -1,0 +1,119 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using QuaviRia.Core.Models;
+using QuaviRia.Core.Services;
+using QuaviRia.Stubs;
+using Xunit;
+
+namespace QuaviRia.Tests;
+
+public sealed class PatchTests : IDisposable
+{
+    private readonly string _served = TestRoot.NewFolder();
+    private readonly StaticFileServer _server;
+    private readonly GameInstallInfo _install;
+    private readonly PatchPlanService _plans = new(new PatchManifestService());
+
+    public PatchTests()
+    {
+        _server = new StaticFileServer(_served);
+        var root = TestRoot.NewFolder();
+        _install = new GameInstallInfo { RootPath = root, LaunchRootPath = root };
+    }
+
+    public void Dispose() => _server.Dispose();
+
+    /// <summary>Serves the files and a manifest naming them; returns settings pointing at it.</summary>
+    private LauncherSettings Publish(params (string Path, byte[] Bytes)[] files)
+    {
+        foreach (var (path, bytes) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_served, path))!);
+            File.WriteAllBytes(Path.Combine(_served, path), bytes);
+        }
+        var manifest = new { version = "1", files = files.Select(f => new { path = f.Path, sha256 = Convert.ToHexStringLower(SHA256.HashData(f.Bytes)), size = f.Bytes.Length }) };
+        File.WriteAllText(Path.Combine(_served, "manifest.json"), JsonSerializer.Serialize(manifest));
+        return new LauncherSettings { JsonManifestUrl = _server.BaseUrl + "manifest.json" };
+    }
+
+    private string Installed(string path) => File.ReadAllText(Path.Combine(_install.LaunchRootPath, path));
+
+    private void Install(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_install.LaunchRootPath, path))!);
+        File.WriteAllText(Path.Combine(_install.LaunchRootPath, path), text);
+    }
+
+    [Fact]
+    public async Task Plan_for_an_empty_install_lists_every_file()
+    {
+        var plan = await _plans.BuildAsync(Publish(("element/a.txt", "a"u8.ToArray()), ("element/data/b.txt", "b"u8.ToArray())), _install);
+
+        Assert.Equal(["element/a.txt", "element/data/b.txt"], plan.Entries.Select(e => e.RelativePath).Order());
+        Assert.All(plan.Entries, e => Assert.Equal("missing", e.Reason));
+    }
+
+    [Fact]
+    public async Task Apply_writes_every_file_and_leaves_nothing_to_plan()
+    {
+        var settings = Publish(("element/a.txt", "a"u8.ToArray()), ("element/data/b.txt", "b"u8.ToArray()));
+
+        var result = await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+
+        Assert.Equal(2, result.DownloadedFiles);
+        Assert.Equal("b", Installed("element/data/b.txt"));
+        Assert.Empty((await _plans.BuildAsync(settings, _install)).Entries);
+    }
+
+    [Fact]
+    public async Task Verify_finds_a_file_changed_by_hand_and_repair_restores_it()
+    {
+        var settings = Publish(("element/a.txt", "a"u8.ToArray()), ("element/data/b.txt", "b"u8.ToArray()));
+        await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+        Install("element/data/b.txt", "x");
+
+        var plan = await _plans.BuildAsync(settings, _install, fullHash: true);
+        await new PatchApplyService().ApplyAsync(plan);
+
+        Assert.Equal(["element/data/b.txt"], plan.Entries.Select(e => e.RelativePath));
+        Assert.Equal("b", Installed("element/data/b.txt"));
+    }
+
+    [Fact]
+    public async Task A_download_that_fails_its_hash_rolls_back_every_written_file()
+    {
+        Install("element/a.txt", "old a");
+        Install("element/b.txt", "old b");
+        var plan = await _plans.BuildAsync(Publish(("element/a.txt", "a"u8.ToArray()), ("element/b.txt", "b"u8.ToArray())), _install);
+        File.WriteAllText(Path.Combine(_served, "element/b.txt"), "tampered");
+
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => new PatchApplyService().ApplyAsync(plan));
+
+        Assert.Equal("hash_mismatch", PatchSupportSummary.FailureCode(error));
+        Assert.Equal("old a", Installed("element/a.txt"));
+        Assert.Equal("old b", Installed("element/b.txt"));
+    }
+
+    [Fact]
+    public async Task A_large_file_still_arrives_whole_from_a_server_that_ignores_ranges()
+    {
+        var bytes = RandomNumberGenerator.GetBytes(32 * 1024 * 1024);
+        var settings = Publish(("element/big.bin", bytes));
+        _server.IgnoreRanges = true;
+
+        await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+
+        Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(_install.LaunchRootPath, "element/big.bin")));
+    }
+
+    [Fact]
+    public async Task Preflight_refuses_a_plan_that_does_not_fit_the_free_space()
+    {
+        var plan = await _plans.BuildAsync(Publish(("element/a.txt", new byte[4096])), _install);
+
+        var preflight = new PatchApplyService(availableDiskSpaceProbe: _ => 1024).CheckPreflight(plan);
+
+        Assert.False(preflight.IsReady);
+        Assert.Equal("insufficient_space", preflight.FailureCode);
+    }
+}
