@@ -12,7 +12,7 @@ public static class PatchSupportSummary
         PackedPatchVerificationException packed => packed.Result.Code,
         PackedBridgeException => PackedVerificationResult.FromException(exception).Code,
         InvalidDataException => "hash_mismatch",
-        HttpRequestException or TimeoutException or TaskCanceledException { InnerException: TimeoutException } => "download_failed",
+        HttpRequestException or TimeoutException or EndOfStreamException or TaskCanceledException { InnerException: TimeoutException } => "download_failed",
         OperationCanceledException => "cancelled",
         UnauthorizedAccessException => "access_denied",
         FileNotFoundException or DirectoryNotFoundException => "support_or_file_missing",
