@@ -43,7 +43,7 @@ internal static class Program
         var discoveryService = new GameDiscoveryService();
         var snapshotService = new PresenceSnapshotService();
         var sessionStore = new LauncherPresenceSessionStore();
-        var apiService = new ClassicApiService(useJsonRpc: false);
+        var apiService = new ClassicApiService(readOnlyPreview: false);
         var session = await sessionStore.LoadAsync(
             options.GameRoot,
             options.ServerProfileCode,
@@ -123,9 +123,9 @@ internal static class Program
 
         var installs = await discoveryService.DiscoverAsync(
             preferredPath,
-            preferredServerProfileCode: session?.ServerProfileCode,
-            preferredAuthoredLocale: session?.LocaleCode,
-            preferredInstallLocale: session?.LocaleCode,
+            serverProfileCode: session?.ServerProfileCode,
+            localeCode: session?.LocaleCode,
+            primaryLocaleCode: session?.LocaleCode,
             cancellationToken: cancellationToken);
         if (installs.Count == 0)
         {
@@ -573,7 +573,7 @@ internal static class Program
                         CharacterLastLoginAtUtc = _cachedCharacterRole.LastLoginAtUtc,
                         UpdatedAtUtc = DateTimeOffset.UtcNow
                     },
-                    setActive: false,
+                    setActiveSession: false,
                     cancellationToken);
                 return _cachedCharacterRole;
             }
