@@ -681,7 +681,7 @@ internal static class Program
         return hasUppercase || (!hasDigit && char.IsLetter(trimmed[0]));
     }
 
-    private static ClassicRoleSummary? SelectActiveRole(
+    internal static ClassicRoleSummary? SelectActiveRole(
         IEnumerable<ClassicRoleSummary> roles,
         int? currentRealm,
         string? preferredName)
@@ -883,7 +883,7 @@ internal static class Program
         }
     }
 
-    private sealed class PresenceOptions
+    internal sealed class PresenceOptions
     {
         public string ProcessName { get; init; } = "elementclient";
         public string? GameRoot { get; init; }
