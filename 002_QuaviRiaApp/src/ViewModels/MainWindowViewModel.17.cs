@@ -213,7 +213,7 @@ namespace QuaviRia.App.ViewModels
                 }
 
                 return QuaviRia.App.Identity.LauncherIdentityCatalog.BuildProfilePictureUrl(
-                    "https://studio.example/games/jade-dynasty",
+                    QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl,
                     account.SelectedPicture);
             }
 
@@ -241,7 +241,7 @@ namespace QuaviRia.App.ViewModels
                 : borderValue.Trim();
 
             return QuaviRia.App.Identity.LauncherIdentityCatalog.BuildBorderUrl(
-                "https://studio.example/games/jade-dynasty",
+                QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl,
                 value);
         }
 
@@ -439,7 +439,7 @@ namespace QuaviRia.App.ViewModels
                     () => Volatile.Read(ref gameLoginEpoch) == epoch,
                     cancellation.Token,
                     forceLogin);
-                AddLog(result == GameLoginHandoffResult.Delivered
+                AddLog(result == GameLoginHandoffResult.Submitted
                     ? "Game login: submitted once; authentication result remains in the game."
                     : "Game login: handoff ended at normal login; no automatic retry.");
             }
