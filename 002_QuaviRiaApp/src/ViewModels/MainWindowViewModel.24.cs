@@ -321,25 +321,29 @@ public sealed partial class MainWindowViewModel : ObservableObject
         QueueUiPreferenceSave();
     }
 
+    /// <summary>
+    /// Verify Files hashes every client file against the manifest (a full-hash plan), then repairs
+    /// whatever differs through the same apply path as Update.
+    /// </summary>
     [RelayCommand(CanExecute = nameof(CanPatchClient))]
     private async Task VerifyClientFilesAsync()
     {
-        // The command can be invoked while a check or apply is already running, so this guard
-        // prevents overlapping update work.
-        if (IsCheckingLauncherUpdate || IsApplyingLauncherUpdate)
+        _patchActionInFlight = true;
+        NotifyActionCommands();
+        try
         {
-            return;
+            _nextVerifyFullHash = true;
+            await BuildModernPatchPlanAsync();
+            if (PatchPlan is { IsConfigured: true, HasWork: true })
+            {
+                await ApplyPatchAsync();
+            }
         }
-
-        // When an update is already known, the same button applies it; otherwise it runs a manual
-        // check.
-        if (HasLauncherUpdate)
+        finally
         {
-            await InstallLauncherUpdateAsync();
-            return;
+            _patchActionInFlight = false;
+            NotifyActionCommands();
         }
-
-        await CheckLauncherUpdateAsync(manual: true);
     }
 
     public record LanguageChoice(string Code, string Label);

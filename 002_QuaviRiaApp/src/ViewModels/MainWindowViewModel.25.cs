@@ -305,7 +305,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ReportPatchApplyProgress(value);
                 }
             });
-            var applyResult = await Task.Run(() => ApplyPatchPlanAsync(planToApply, progress));
+            var applyResult = await Task.Run(() => _patchApplyService.ApplyAsync(planToApply, progress));
             var isQuickAnchorRepair = IsQuickAnchorRepairPlan(planToApply);
             // A normal apply leaves an empty plan for this manifest, so the client counts as up to
             // date. A quick anchor repair clears the plan so the next action rebuilds a full plan.
