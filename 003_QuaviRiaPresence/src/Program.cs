@@ -890,7 +890,7 @@ internal static class Program
         public string ServerProfileCode { get; init; } = "classic";
         public string LocaleCode { get; init; } = "en";
         public string ClientId { get; init; } = string.Empty;
-        public string WebsiteBaseUrl { get; init; } = "https://launcher.example/games/jade-dynasty";
+        public string WebsiteBaseUrl { get; init; } = RespawnBrand.WebsiteBaseUrl;
         public string LargeImageKey { get; init; } = "respawn-logo";
         public string GameTitle { get; init; } = "Jade Dynasty 531";
         public string LauncherTitle { get; init; } = "QuaviRia";
@@ -960,7 +960,7 @@ internal static class Program
                 ServerProfileCode = values.GetValueOrDefault("serverProfile") ?? "classic",
                 LocaleCode = RespawnBrand.NormalizeClientLocale(values.GetValueOrDefault("locale")),
                 ClientId = values.GetValueOrDefault("clientId") ?? string.Empty,
-                WebsiteBaseUrl = values.GetValueOrDefault("website") ?? "https://launcher.example/games/jade-dynasty",
+                WebsiteBaseUrl = values.GetValueOrDefault("website") ?? RespawnBrand.WebsiteBaseUrl,
                 LargeImageKey = values.GetValueOrDefault("largeImageKey") ?? "lumen-logo",
                 GameTitle = values.GetValueOrDefault("gameTitle") ?? "Jade Dynasty Classic",
                 LauncherTitle = values.GetValueOrDefault("launcherTitle") ?? "QuaviRia",
