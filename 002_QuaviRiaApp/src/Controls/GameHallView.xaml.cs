@@ -197,7 +197,7 @@ public partial class GameHallView : UserControl, IDisposable
         {
             return previewUri;
         }
-        return new Uri("https://games.example/games/jade-dynasty/");
+        return new Uri(RespawnBrand.GameHallUrl);
     }
 
     /// <summary>

@@ -410,8 +410,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // override whatever it loaded. Native modules are refreshed last, once those values are in
         // place.
         await InitializeAsync();
-        _settings.BackendBaseUrl = "https://gamehub.example/api/v1/launcher";
-        _settings.WebsiteBaseUrl = "https://gamehub.example/games/jade-dynasty";
+        _settings.BackendBaseUrl = QuaviRia.Core.Infrastructure.RespawnBrand.BackendBaseUrl;
+        _settings.WebsiteBaseUrl = QuaviRia.Core.Infrastructure.RespawnBrand.WebsiteBaseUrl;
         SelectedServerProfileCode = "classic";
         // The account is not remembered in preview mode, so a sign-in here is not kept for a later
         // session.

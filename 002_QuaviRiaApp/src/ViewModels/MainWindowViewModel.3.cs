@@ -159,21 +159,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public IRelayCommand<string?> OpenSiteLinkCommand { get; }
 
-    public string NewsPageUrl => "https://gamehub.example/games/jade-dynasty/news/";
+    public string NewsPageUrl => QuaviRia.Core.Infrastructure.RespawnBrand.NewsPageUrl;
 
-    public string GuideUrl => "https://gamehub.example/games/jade-dynasty/guide/";
+    public string GuideUrl => QuaviRia.Core.Infrastructure.RespawnBrand.GuideUrl;
 
-    public string SkillsUrl => "https://gamehub.example/games/jade-dynasty/skills/";
+    public string SkillsUrl => QuaviRia.Core.Infrastructure.RespawnBrand.SkillsUrl;
 
-    public string DatabaseUrl => "https://gamehub.example/games/jade-dynasty/database/";
+    public string DatabaseUrl => QuaviRia.Core.Infrastructure.RespawnBrand.DatabaseUrl;
 
-    public string RankingsUrl => "https://gamehub.example/games/jade-dynasty/top-players/";
+    public string RankingsUrl => QuaviRia.Core.Infrastructure.RespawnBrand.RankingsUrl;
 
-    public string BugTrackerUrl => "https://gamehub.example/games/jade-dynasty/bugs/";
+    public string BugTrackerUrl => QuaviRia.Core.Infrastructure.RespawnBrand.BugTrackerUrl;
 
-    public string RulesUrl => "https://gamehub.example/games/jade-dynasty/rules/";
+    public string RulesUrl => QuaviRia.Core.Infrastructure.RespawnBrand.RulesUrl;
 
-    public string WebsiteUrl => "https://gamehub.example/games/jade-dynasty/";
+    public string WebsiteUrl => QuaviRia.Core.Infrastructure.RespawnBrand.GameHallUrl;
 
     public IRelayCommand NavigateShopCommand { get; }
 
