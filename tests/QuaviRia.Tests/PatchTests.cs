@@ -85,7 +85,7 @@ public sealed class PatchTests : IDisposable
         Install("element/a.txt", "old a");
         Install("element/b.txt", "old b");
         var plan = await _plans.BuildAsync(Publish(("element/a.txt", "a"u8.ToArray()), ("element/b.txt", "b"u8.ToArray())), _install);
-        File.WriteAllText(Path.Combine(_served, "element/b.txt"), "tampered");
+        File.WriteAllText(Path.Combine(_served, "element/b.txt"), "c");
 
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => new PatchApplyService().ApplyAsync(plan));
 
@@ -100,8 +100,12 @@ public sealed class PatchTests : IDisposable
         var bytes = RandomNumberGenerator.GetBytes(32 * 1024 * 1024);
         var settings = Publish(("element/big.bin", bytes));
         _server.IgnoreRanges = true;
+        var plan = await _plans.BuildAsync(settings, _install);
+        var requestsBefore = _server.RequestCount;
 
-        await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+        await new PatchApplyService().ApplyAsync(plan);
+
+        Assert.True(_server.RequestCount - requestsBefore > 1, "the segmented download was not tried first");
 
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(_install.LaunchRootPath, "element/big.bin")));
     }

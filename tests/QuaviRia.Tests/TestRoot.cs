@@ -12,6 +12,10 @@ internal static class TestRoot
     {
         Directory.CreateDirectory(Path);
         Environment.SetEnvironmentVariable("QUAVIRIA_TEST_ROOT", Path);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
     }
 
     public static string NewFolder()

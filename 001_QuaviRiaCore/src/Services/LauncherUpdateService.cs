@@ -103,6 +103,12 @@ public sealed class LauncherUpdateService
             if (existing > 0)
                 request.Headers.Range = new RangeHeaderValue(existing, null);
             using var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            // A partial file as long as the package (or longer) can't be resumed: it starts over.
+            if (existing > 0 && response.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable)
+            {
+                File.Delete(partialPath);
+                return await DownloadPackageAsync(info, progress, cancellationToken, manageRetryHistory);
+            }
             response.EnsureSuccessStatusCode();
             // A server that ignores the range sends the whole file, which then starts over.
             var resuming = response.StatusCode == HttpStatusCode.PartialContent;

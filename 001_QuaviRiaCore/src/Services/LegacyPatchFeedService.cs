@@ -18,6 +18,8 @@ public sealed class LegacyPatchFeedService
             ? (await File.ReadAllLinesAsync(serverPath, cancellationToken))
                 .Select(line => line.Split('=', 2))
                 .Where(pair => pair.Length == 2)
+                .Reverse()
+                .DistinctBy(pair => pair[0].Trim(), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim(), StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, string>();
         return new LegacyPatchFeedInfo
