@@ -49,12 +49,13 @@ public partial class MainWindow : Window
         DataContext = _viewModel;
 
         _viewModel.SitePageRequested += (_, uri) => ShowSitePage(uri);
-        // Site pages stay in the launcher; any other address goes to the browser.
+        // Site pages stay in the launcher; any other https address goes to the browser, and
+        // anything else is dropped.
         _viewModel.NavigateRequested += (_, uri) =>
         {
             if (MainWindowViewModel.IsRespawnSitePage(uri))
                 ShowSitePage(uri);
-            else
+            else if (uri.Scheme == Uri.UriSchemeHttps)
                 _viewModel.OpenInBrowser(uri);
         };
         _viewModel.PropertyChanged += ViewModel_PropertyChanged;
@@ -108,6 +109,11 @@ public partial class MainWindow : Window
         try
         {
             await _viewModel.CompleteStartupAsync();
+            // As the periodic refresh does: a found launcher update installs first, and only
+            // without one is the client update offered.
+            await _viewModel.AutoInstallLauncherUpdateAsync();
+            if (!_viewModel.HasLauncherUpdate)
+                await _viewModel.PromptForClientUpdateIfNeededAsync();
         }
         catch (Exception ex)
         {

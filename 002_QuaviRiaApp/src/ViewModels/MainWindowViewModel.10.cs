@@ -144,8 +144,15 @@ public sealed partial class MainWindowViewModel
         }
 
         // The session is synced before the helper starts, so the helper reads the current account
-        // on its first run rather than the previous one.
-        await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername);
+        // on its first run rather than the previous one. A failed save is not logged and does not
+        // stop the helper.
+        try
+        {
+            await SyncPresenceSessionAsync(AccountSummary?.Username ?? LoginUsername);
+        }
+        catch (Exception)
+        {
+        }
 
         var args = $"--process \"{_settings.ProcessName}\" " +
                    $"--gameRoot \"{SelectedInstall.RootPath}\" " +

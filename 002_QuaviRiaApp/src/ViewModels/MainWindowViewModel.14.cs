@@ -315,7 +315,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        await RefreshInstallDetailAsync(includePatchPlan: false);
+        await RefreshInstallDetailAsync();
     }
 
     private async Task<PatchPlan?> TryBuildFastVersionUpdatePlanAsync()

@@ -334,7 +334,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             _nextVerifyFullHash = true;
             await BuildModernPatchPlanAsync();
-            if (PatchPlan is { IsConfigured: true, HasWork: true })
+            if (PatchPlan is { IsConfigured: true })
             {
                 await ApplyPatchAsync();
             }

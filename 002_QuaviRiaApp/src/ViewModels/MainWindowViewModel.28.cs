@@ -115,6 +115,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            PatchPlan = null;
             CapturePatchFailure(ex, "plan");
             PatchApplyStatus = "Patch plan failed: " + ex.Message;
             AddLog(PatchApplyStatus);
