@@ -1,5 +1,8 @@
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
+using QuaviRia.Core.Infrastructure;
 using QuaviRia.Core.Models;
 using QuaviRia.Core.Services;
 using QuaviRia.Stubs;
@@ -77,6 +80,41 @@ public sealed class PatchTests : IDisposable
 
         Assert.Equal(["element/data/b.txt"], plan.Entries.Select(e => e.RelativePath));
         Assert.Equal("b", Installed("element/data/b.txt"));
+    }
+
+    [Fact]
+    public async Task A_delta_is_applied_to_its_base_file()
+    {
+        var old = string.Concat(Enumerable.Range(0, 50000).Select(i => i + ","));
+        Install("element/building.pck", old);
+        var settings = Publish(("element/building.pck", Encoding.UTF8.GetBytes(old + "new")));
+        var receipt = ByteDeltaCodec.Create(Path.Combine(_install.LaunchRootPath, "element/building.pck"), Path.Combine(_served, "element/building.pck"), Path.Combine(_served, "building.lmd"));
+        File.Delete(Path.Combine(_served, "element/building.pck"));
+        var manifest = JsonNode.Parse(File.ReadAllText(Path.Combine(_served, "manifest.json")))!;
+        manifest["files"]![0]!["deltas"] = JsonSerializer.SerializeToNode(new[] { new { format = ByteDeltaCodec.Format, baseSize = receipt.BaseSize, baseSha256 = receipt.BaseSha256, size = receipt.Size, sha256 = receipt.Sha256, url = _server.BaseUrl + "building.lmd" } });
+        File.WriteAllText(Path.Combine(_served, "manifest.json"), manifest.ToJsonString());
+
+        await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+
+        Assert.Equal(old + "new", Installed("element/building.pck"));
+    }
+
+    [Fact]
+    public async Task A_packed_overlay_file_is_written_into_its_archive_through_the_pack_helper()
+    {
+        var helper = Path.Combine(AppContext.BaseDirectory, ".support", "packbridge");
+        Directory.CreateDirectory(helper);
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Respawn.PackBridge*"))
+            File.Copy(file, Path.Combine(helper, Path.GetFileName(file)), true);
+        File.Copy(Path.Combine(helper, "Respawn.PackBridge"), Path.Combine(helper, RespawnBrand.PackBridgeExecutableName), true);
+        Install("element/old.txt", "old");
+        await new PackedPatchBridgeService().WriteAsync(_install, "element/configs/x.txt", Path.Combine(_install.LaunchRootPath, "element/old.txt"), default);
+        var settings = Publish(("element/configs/x.txt", "x"u8.ToArray()));
+
+        await new PatchApplyService().ApplyAsync(await _plans.BuildAsync(settings, _install));
+
+        Assert.True(await new PackedPatchBridgeService().MatchesAsync(_install, "element/configs/x.txt", Convert.ToHexStringLower(SHA256.HashData("x"u8)), default));
+        Assert.Empty((await _plans.BuildAsync(settings, _install)).Entries);
     }
 
     [Fact]
