@@ -14,14 +14,7 @@ public sealed class LegacyPatchFeedService
         var configRoot = Path.Combine(install.LaunchRootPath, "config", "patcher");
         var versionPath = Path.Combine(configRoot, "version.sw");
         var localVersion = File.Exists(versionPath) ? (await File.ReadAllTextAsync(versionPath, cancellationToken)).Trim() : string.Empty;
-        var server = install.CurrentServerPath is { } serverPath && File.Exists(serverPath)
-            ? (await File.ReadAllLinesAsync(serverPath, cancellationToken))
-                .Select(line => line.Split('=', 2))
-                .Where(pair => pair.Length == 2)
-                .Reverse()
-                .DistinctBy(pair => pair[0].Trim(), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Trim(), StringComparer.OrdinalIgnoreCase)
-            : new Dictionary<string, string>();
+        var server = await PresenceSnapshotService.ReadServerSectionAsync(install.CurrentServerPath, cancellationToken);
         return new LegacyPatchFeedInfo
         {
             ServerLabel = server.GetValueOrDefault("CurrentServer") is { Length: > 0 } label ? label : "Unknown",

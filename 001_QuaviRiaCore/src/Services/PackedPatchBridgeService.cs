@@ -12,17 +12,9 @@ namespace QuaviRia.Core.Services;
 /// </summary>
 public sealed class PackedPatchBridgeService
 {
-    private static readonly string[] Categories = ["configs", "interfaces", "surfaces", "models", "gfx", "sfx"];
-
-    /// <summary>Any non-.pck file at least one folder below element/{category}/.</summary>
-    public bool IsPackedOverlayRelativePath(string relativePath)
-    {
-        var segments = relativePath.Replace('\\', '/').TrimStart('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return segments.Length >= 3
-            && segments[0].Equals("element", StringComparison.OrdinalIgnoreCase)
-            && Categories.Contains(segments[1], StringComparer.OrdinalIgnoreCase)
-            && !segments[^1].EndsWith(".pck", StringComparison.OrdinalIgnoreCase);
-    }
+    /// <summary>Any non-.pck file at least one folder below element/{category}/, as the plan sees it.</summary>
+    public bool IsPackedOverlayRelativePath(string relativePath) =>
+        PatchPlanService.TryGetPackedOverlayCategory(relativePath) is not null;
 
     public bool IsSupportAvailable(out string? error)
     {

@@ -854,7 +854,7 @@ public sealed class PatchPlanService
         return Path.GetFileNameWithoutExtension(fileName);
     }
 
-    private static string? TryGetPackedOverlayCategory(string relativePath)
+    internal static string? TryGetPackedOverlayCategory(string relativePath)
     {
         var normalized = relativePath.Replace('\\', '/').TrimStart('/');
         var segments = normalized.Split('/', StringSplitOptions.RemoveEmptyEntries);

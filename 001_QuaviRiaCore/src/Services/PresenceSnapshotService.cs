@@ -46,7 +46,8 @@ public sealed class PresenceSnapshotService
         };
     }
 
-    private static async Task<Dictionary<string, string>> ReadServerSectionAsync(string? path, CancellationToken cancellationToken)
+    /// <summary>The [Server] section of currentserver.ini; empty when the file is missing.</summary>
+    internal static async Task<Dictionary<string, string>> ReadServerSectionAsync(string? path, CancellationToken cancellationToken)
     {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
