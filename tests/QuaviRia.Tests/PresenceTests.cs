@@ -12,10 +12,8 @@ public class PresenceTests
 {
     private static string FakeGame(string realm = "Realm 3 - East")
     {
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(repo.FullName, "QuaviRia.sln"))) repo = repo.Parent!;
         var root = TestRoot.NewFolder();
-        Process.Start("bash", [Path.Combine(repo.FullName, "stubs", "make-fake-game.sh"), root, realm, "10.0.0.1:29000"])!.WaitForExit();
+        Process.Start("bash", [Path.Combine(TestRoot.RepoRoot, "stubs", "make-fake-game.sh"), root, realm, "10.0.0.1:29000"])!.WaitForExit();
         return Path.Combine(root, "element");
     }
 

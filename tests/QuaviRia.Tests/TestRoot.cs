@@ -18,6 +18,16 @@ internal static class TestRoot
         };
     }
 
+    /// <summary>The checkout's root, where stubs/ lies.</summary>
+    public static string RepoRoot { get; } = FindRepoRoot();
+
+    private static string FindRepoRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(System.IO.Path.Combine(directory!.FullName, "QuaviRia.sln"))) directory = directory.Parent;
+        return directory.FullName;
+    }
+
     public static string NewFolder()
     {
         var folder = System.IO.Path.Combine(Path, Guid.NewGuid().ToString("N"));

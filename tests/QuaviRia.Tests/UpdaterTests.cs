@@ -9,21 +9,12 @@ namespace QuaviRia.Tests;
 
 public class UpdaterTests
 {
-    private static readonly string RepoRoot = FindRepoRoot();
-
-    private static string FindRepoRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory!.FullName, "QuaviRia.sln"))) directory = directory.Parent;
-        return directory.FullName;
-    }
-
     private static string Sha256(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
 
     private static string NewInstall()
     {
         var install = TestRoot.NewFolder();
-        File.Copy(Path.Combine(RepoRoot, "stubs", "fake-launcher.sh"), Path.Combine(install, "Respawn"));
+        File.Copy(Path.Combine(TestRoot.RepoRoot, "stubs", "fake-launcher.sh"), Path.Combine(install, "Respawn"));
         File.WriteAllText(Path.Combine(install, "version.txt"), "1.0.0");
         return install;
     }
