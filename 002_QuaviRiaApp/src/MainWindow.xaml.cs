@@ -168,7 +168,8 @@ public partial class MainWindow : Window
         {
             case nameof(MainWindowViewModel.IsAuthenticated):
                 RefreshHallSessions();
-                if (_viewModel.IsAuthenticated)
+                // Login pop-ups are a Lumen account module, asked for only where those show.
+                if (_viewModel.ShowLumenAccountModules)
                     await ShowLoginPopupAsync();
                 break;
             case nameof(MainWindowViewModel.AccountSummary):

@@ -289,4 +289,78 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _settings.UiMusicEnabled = value;
         QueueUiPreferenceSave();
     }
+
+    partial void OnUiMusicVolumePercentChanged(double value)
+    {
+        // Clamped and stored as OnUiSoundVolumePercentChanged does: the slider works in percent,
+        // settings hold a 0–1 ratio.
+        var clamped = Math.Clamp(value, 0d, 100d);
+        if (Math.Abs(value - clamped) > 0.01d)
+        {
+            UiMusicVolumePercent = clamped;
+            return;
+        }
+
+        OnPropertyChanged(nameof(UiMusicVolumeRatio));
+        OnPropertyChanged(nameof(EffectiveMusicVolume));
+        var normalized = Math.Clamp(clamped / 100d, 0d, 1d);
+        if (_settings.UiMusicVolume is { } stored && Math.Abs(stored - normalized) < 0.001d)
+        {
+            return;
+        }
+
+        _settings.UiMusicVolume = normalized;
+        QueueUiPreferenceSave();
+    }
+
+    partial void OnCreateDesktopShortcutChanged(bool value)
+    {
+        // RefreshShortcuts reads the stored flag when it rebuilds the shortcuts.
+        if (_settings.CreateDesktopShortcut == value)
+        {
+            return;
+        }
+
+        _settings.CreateDesktopShortcut = value;
+        QueueUiPreferenceSave();
+    }
+
+    // LoadInputsFromSettings sets the stored profile and locale, which match the settings and so
+    // start nothing; startup runs its own refresh.
+    partial void OnSelectedServerProfileCodeChanged(string value)
+    {
+        if (string.Equals(NormalizeServerProfileCode(_settings.SelectedServerProfileCode), value, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
+        _settings.SelectedServerProfileCode = NormalizeServerProfileCode(value);
+        ApplySelectedServerEndpoints();
+        _ = RefreshClientSelectionAsync();
+    }
+
+    partial void OnSelectedClientLocaleCodeChanged(string value)
+    {
+        if (string.Equals(NormalizeClientLocaleCode(_settings.SelectedClientLocaleCode), value, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
+        _settings.SelectedClientLocaleCode = NormalizeClientLocaleCode(value);
+        _ = RefreshClientSelectionAsync();
+    }
+
+    /// <summary>
+    /// A new profile or locale takes its client slot at once, so nothing reads the previous
+    /// client meanwhile; then it is saved, the slot rediscovered, and the presence helper moved.
+    /// </summary>
+    private async Task RefreshClientSelectionAsync()
+    {
+        InvalidateClientSelectionState();
+        SelectInstallSlotForCurrentProfile();
+        NotifySelectedInstallStateChanged();
+        await SaveSelectedClientProfileAsync();
+        await RefreshAsync();
+        await SynchronizePresenceHelperSelectionAsync();
+    }
 }

@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Only reached when notes exist, so an empty result here means the filter excluded
         // everything.
         ModuleDeckNewsStatus = filteredNotes.Count > 0
-            ? "Latest news from gamehub.example."
+            ? $"Latest news from {new Uri(QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot).Host}."
             : NewsFilter == "patch"
                 ? "No patch notes posted yet."
                 : "No news posted yet.";
@@ -596,7 +596,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public string ModuleDeckNewsSubtitle => IsHighRateServerProfile
         ? "Legacy Main return notes, tester updates, and Rush launch prep for this preview."
-        : "Server news from gamehub.example. Create your game account on the website.";
+        : $"Server news from {new Uri(QuaviRia.Core.Infrastructure.RespawnBrand.SiteRoot).Host}. Create your game account on the website.";
 
     public string ServerModuleOverviewTitle => $"{SelectedServerProfileLabel} Overview";
 

@@ -417,7 +417,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         if (HasLauncherUpdate)
         {
-            await InstallLauncherUpdateAsync();
+            await AutoApplyLauncherUpdateIfAvailableAsync("Startup");
         }
         else
         {
