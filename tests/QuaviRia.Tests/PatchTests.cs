@@ -149,6 +149,19 @@ public sealed class PatchTests : IDisposable
     }
 
     [Fact]
+    public void A_failed_aria2_attempt_leaves_no_partial_output_for_the_retry()
+    {
+        var destination = Path.Combine(_install.LaunchRootPath, "element/big.bin");
+        Install("element/big.bin.tmp", "half");
+        Install("element/big.bin.tmp.aria2", "resume state");
+
+        Aria2Downloader.DeletePartial(destination);
+
+        Assert.False(File.Exists(destination + ".tmp"));
+        Assert.False(File.Exists(destination + ".tmp.aria2"));
+    }
+
+    [Fact]
     public async Task Preflight_refuses_a_plan_that_does_not_fit_the_free_space()
     {
         var plan = await _plans.BuildAsync(Publish(("element/a.txt", new byte[4096])), _install);

@@ -382,7 +382,7 @@ public static class Aria2Downloader
     /// <summary>aria2 keeps its half-finished state beside the file; erase both so a bad first attempt cannot poison a retry.</summary>
     public static void DeletePartial(string destination)
     {
-        foreach (var path in new[] { destination + ".aria", destination + ".aria.aria2" })
+        foreach (var path in new[] { destination + ".tmp", destination + ".tmp.aria2" })
         {
             try
             {
