@@ -627,6 +627,7 @@ public partial class GameHallView : UserControl, IDisposable
         if (utilitySection is not null && !page.IsLoopback && utilityAccountKey != sessionKey())
         {
             utilityAccountKey = sessionKey();
+            utilitySnapshotAt = DateTime.MinValue;
             utilityPageReady = false;
             utilityIdentityPending = true;
             BrowserPresentation.Opacity = 0;
