@@ -119,7 +119,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Because the exact-match lookup comes first, both orders resolve to the same reward.
         int preferredLevel = Math.Max(1, BattlePassSummary?.CurrentLevel ?? BattlePassRewards[0].Level);
         ClassicBattlePassRewardSummary target =
-            BattlePassRewards.FirstOrDefault(reward => reward.Level == preferredLevel)
+            BattlePassRewards.FirstOrDefault(reward => reward.Level == SelectedBattlePassLevel)
+            ?? BattlePassRewards.FirstOrDefault(reward => reward.Level == preferredLevel)
             ?? BattlePassRewards.LastOrDefault(reward => reward.Level <= preferredLevel)
             ?? BattlePassRewards.FirstOrDefault(reward => reward.Level >= preferredLevel)
             ?? BattlePassRewards[0];
