@@ -386,6 +386,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
             });
         }
 
+        if (!cards.Any(card => string.Equals(card.Name, winningReward.Name, StringComparison.OrdinalIgnoreCase)))
+        {
+            cards[2] = new LauncherLotteryCardItem
+            {
+                Name = winningReward.Name,
+                IconSource = winningReward.IconSource,
+                Amount = winningReward.Amount,
+                Rarity = winningReward.Rarity,
+                IsWinning = true
+            };
+        }
+
         ReplaceCollection(LauncherLottoCraneCards, cards);
     }
 
