@@ -644,7 +644,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             return string.IsNullOrWhiteSpace(remoteVersion)
-                ? "Patch feed: English"
+                ? "Patch feed: unknown"
                 : $"Patch feed: {remoteVersion}";
         }
     }
