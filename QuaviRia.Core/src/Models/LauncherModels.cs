@@ -70,10 +70,10 @@ public sealed partial class ClassicMarketOrderSummary : ObservableObject
         // less) jumps to the full available amount, and any other request is clamped into 1 to
         // value. For example, with 5 available a request of 8 becomes 5 and a request of 0 becomes
         // 5.
-        var maxAmount = value <= 0 ? 1 : Math.Clamp(RequestedMatchAmount <= 0 ? value : RequestedMatchAmount, 1, value);
-        if (RequestedMatchAmount != maxAmount)
+        var clampedAmount = value <= 0 ? 1 : Math.Clamp(RequestedMatchAmount <= 0 ? value : RequestedMatchAmount, 1, value);
+        if (RequestedMatchAmount != clampedAmount)
         {
-            RequestedMatchAmount = maxAmount;
+            RequestedMatchAmount = clampedAmount;
         }
 
         // These are computed properties, so the generated setter does not announce them; raise

@@ -130,7 +130,7 @@ public sealed class LauncherSupportRepairService
         // A fresh GUID folder per call keeps concurrent or leftover runs from colliding, and it
         // lets the CreateNew writes below succeed.
         var extractionRoot = Path.Combine(Path.GetTempPath(), "RespawnSupportRepair", Guid.NewGuid().ToString("N"));
-        var temporaryTargets = new List<string>(); var hashes = new Dictionary<string, byte[]>();
+        var createdTargets = new List<string>(); var hashes = new Dictionary<string, byte[]>();
         try
         {
             foreach (var (entry, relative) in sources)
@@ -155,11 +155,11 @@ public sealed class LauncherSupportRepairService
                 using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 // The target is recorded before copying, so a copy that fails partway is still
                 // deleted by the catch below.
-                temporaryTargets.Add(target);
+                createdTargets.Add(target);
                 verifiedSource.CopyTo(output); output.Flush(flushToDisk: true);
             }
         }
-        catch { foreach (var staged in temporaryTargets) File.Delete(staged); throw; }
+        catch { foreach (var createdTarget in createdTargets) File.Delete(createdTarget); throw; }
         finally { if (Directory.Exists(extractionRoot)) Directory.Delete(extractionRoot, recursive: true); }
     }
 

@@ -21,11 +21,11 @@ public sealed record LauncherUpdatePresentation(double Percent, bool IsIndetermi
         // example, verifying at 50% gives 90 + 4.5 = 94.5.
         double width = value.OverallPercent ?? (verifying ? 90 + value.Percent * .09 : value.Percent * .9);
         var speed = value.BytesPerSecond > 0 ? $" · {value.BytesPerSecond / 1_048_576d:0.00} MB/s" : "";
-        var reconnecting = value.IsStalled ? "Connection is slow; waiting safely" : value.IsResuming ? "Resuming" : "Downloading";
+        var statusLabel = value.IsStalled ? "Connection is slow; waiting safely" : value.IsResuming ? "Resuming" : "Downloading";
         string text = verifying
             ? $"Verifying package integrity · {value.Percent:0}%"
             : downloading
-                ? $"{reconnecting}{stage[11..]} · " + (!known
+                ? $"{statusLabel}{stage[11..]} · " + (!known
                     ? (value.BytesDownloaded > 0 ? Mb(value.BytesDownloaded) + speed : "Connecting…")
                     : $"{value.Percent:0}% ({Mb(value.BytesDownloaded)} / {Mb(value.TotalBytes!.Value)}){speed}")
                 : stage;

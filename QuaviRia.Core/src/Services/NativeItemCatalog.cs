@@ -40,11 +40,11 @@ public sealed class NativeItemCatalog
     {
         try
         {
-        string data = Path.Combine(directory, "classic-items.json.gz");
+        string dataPath = Path.Combine(directory, "classic-items.json.gz");
         // Size is checked before reading so an oversized file is never loaded into memory; a
         // missing file throws FileNotFoundException, an IOException, and yields an empty catalog.
-        if (new FileInfo(data).Length > MaximumCompressedBytes) { return new Dictionary<int, NativeItemMetadata>(); }
-        byte[] raw = File.ReadAllBytes(data);
+        if (new FileInfo(dataPath).Length > MaximumCompressedBytes) { return new Dictionary<int, NativeItemMetadata>(); }
+        byte[] raw = File.ReadAllBytes(dataPath);
         string manifestPath = Path.Combine(directory, "classic-items.manifest.json");
         if (new FileInfo(manifestPath).Length > MaximumManifestBytes) { return new Dictionary<int, NativeItemMetadata>(); }
         using var document = JsonDocument.Parse(File.ReadAllText(manifestPath));
@@ -74,10 +74,10 @@ public sealed class NativeItemCatalog
             int id = element[0].GetInt32();
             string name = element[1].GetString()!;
             string description = element[2].GetString()!;
-            int amount = element[3].GetInt32();
+            int stackSize = element[3].GetInt32();
             // Any bad entry, including a duplicate id or the 100,001st item, rejects the whole
             // catalog rather than skipping that entry.
-            if (id <= 0 || string.IsNullOrWhiteSpace(name) || name.Length > 512 || description is null || description.Length > 32000 || amount < 1 || result.Count >= MaximumItems || !result.TryAdd(id, new NativeItemMetadata(id, name, description, amount))) { return new Dictionary<int, NativeItemMetadata>(); }
+            if (id <= 0 || string.IsNullOrWhiteSpace(name) || name.Length > 512 || description is null || description.Length > 32000 || stackSize < 1 || result.Count >= MaximumItems || !result.TryAdd(id, new NativeItemMetadata(id, name, description, stackSize))) { return new Dictionary<int, NativeItemMetadata>(); }
         }
         // The manifest count must equal the loaded count, so a catalog that parses but was cut
         // short is still rejected.
