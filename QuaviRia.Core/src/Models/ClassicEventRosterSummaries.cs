@@ -322,10 +322,8 @@ public sealed class ClassicPvpEventSummary
             // For example, 1 day 3 hours 5 minutes gives "1d 3h 5m". Seconds are dropped from one
             // day upward.
             var days = Math.Max(1, (int)Math.Floor(value.TotalDays));
-            var hours = value.Hours;
-            var minutes = value.Minutes;
             var dayLabel = days == 1 ? "1d" : $"{days:N0}d";
-            return $"{dayLabel} {hours}h {minutes}m";
+            return $"{dayLabel} {value.Hours}h {value.Minutes}m";
         }
 
         if (value.TotalHours >= 1)

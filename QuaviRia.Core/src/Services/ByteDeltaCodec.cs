@@ -78,7 +78,7 @@ public static class ByteDeltaCodec
         if (!Hash(baseStream, cancellationToken).SequenceEqual(Convert.FromHexString(expectedBaseSha256))) throw new InvalidDataException("Byte-delta base has changed.");
         using var outputStream = new FileStream(outputPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         using var outputHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        byte[] buffer = new byte[262144];
+        byte[] buffer = new byte[MaxChunk];
         long produced = 0, operations = 0;
         while (true)
         {
@@ -87,7 +87,7 @@ public static class ByteDeltaCodec
             if (kind == 255) break;
             // The cap allows one operation per 16384 bytes plus one; for a 100000-byte target that
             // is 100000 / 16384 + 1 = 7.
-            if (++operations > expectedTargetSize / 16384 + 1) throw new InvalidDataException("Too many byte-delta operations.");
+            if (++operations > expectedTargetSize / MinChunk + 1) throw new InvalidDataException("Too many byte-delta operations.");
             long offset = kind == 0 ? reader.ReadInt64() : 0;
             int length = reader.ReadInt32();
             // Length must be positive, fit the buffer and not exceed what is still owed, so
@@ -131,9 +131,8 @@ public static class ByteDeltaCodec
     private static void Scan(FileStream stream, Action<ReadOnlyMemory<byte>, long> chunk, CancellationToken token)
     {
         stream.Position = 0;
-        byte[] input = new byte[1048576], current = new byte[262144];
+        byte[] input = new byte[1048576], current = new byte[MaxChunk];
         int n, size = 0; long start = 0; ulong rolling = 0;
-        const int minimum = 16384, maximum = 262144;
         const ulong mask = 65535;
         while ((n = stream.Read(input)) > 0)
         {
@@ -145,7 +144,7 @@ public static class ByteDeltaCodec
                 byte b = input[i]; current[size++] = b; rolling = (rolling << 1) + Gear[b];
                 // Cut when the low 16 bits are zero, but never before 16384 bytes and always at
                 // 262144, so every chunk fits the 262144-byte buffers used here and in Apply.
-                if (size >= minimum && ((rolling & mask) == 0 || size >= maximum)) { chunk(current.AsMemory(0, size), start); start += size; size = 0; rolling = 0; }
+                if (size >= MinChunk && ((rolling & mask) == 0 || size >= MaxChunk)) { chunk(current.AsMemory(0, size), start); start += size; size = 0; rolling = 0; }
             }
         }
         if (size > 0) chunk(current.AsMemory(0, size), start);

@@ -2871,9 +2871,7 @@ public sealed class ClassicApiService
         // Each decimal digit of the id becomes one folder level, then the full id is the file
         // name. For example, 12345 gives 1/2/3/4/5/12345.png. Ids of zero or below get an empty
         // URL, never a link.
-        var idString = dbId.ToString();
-        var chars = idString.ToCharArray();
-        var folderSegments = string.Join("/", chars);
+        var folderSegments = string.Join("/", dbId.ToString().ToCharArray());
         return $"https://static.studio.example/jd/ico/{folderSegments}/{dbId}.png";
     }
 

@@ -505,7 +505,7 @@ public sealed partial class PatchApplyService
         var candidates = DistributionMirrors.GetCandidates(url);
         // The external downloader is used only for files of 4 MiB and up, and only when the
         // built-in downloader has no resume state for this file.
-        if (expectedSize is { } size && size >= 4 * 1024 * 1024
+        if (expectedSize is { } size && size >= Aria2Downloader.MinimumSize
             && !Aria2Downloader.IsDisabled
             // A part file or segment state belongs to the built-in downloader's resume.
             && !File.Exists(destinationPath + ".part")
@@ -875,14 +875,14 @@ public sealed partial class PatchApplyService
             .SelectMany(entry => GetAffectedTargetPaths(plan.Install, entry))
             .Distinct(StringComparer.OrdinalIgnoreCase);
 
-        var validateDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var probedDirectories = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var target in targets)
         {
             // New files only need one write probe per directory.
             if (!System.IO.File.Exists(target))
             {
                 var directory = Path.GetDirectoryName(target);
-                if (directory is not null && !validateDirectories.Add(Path.GetFullPath(directory)))
+                if (directory is not null && !probedDirectories.Add(Path.GetFullPath(directory)))
                     continue;
             }
             EnsureWritableTargetPath(target);
