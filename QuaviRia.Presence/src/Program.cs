@@ -711,12 +711,12 @@ internal static class Program
 
         if (!string.IsNullOrWhiteSpace(preferredName))
         {
-            var logicalNameMatches = candidates
+            var candidateNameMatches = candidates
                 .Where(role => string.Equals(role.Name, preferredName, StringComparison.OrdinalIgnoreCase))
                 .ToList();
-            if (logicalNameMatches.Count > 0)
+            if (candidateNameMatches.Count > 0)
             {
-                candidates = logicalNameMatches;
+                candidates = candidateNameMatches;
             }
             else
             {

@@ -150,7 +150,7 @@ internal class Program
                     // leave the target directory untouched.
                     transaction.Rollback();
                     LogUpdaterMessage(options, "Previous launcher files restored; update not committed.");
-                    var recoveredProcess = new ProcessStartInfo
+                    var recoveryStartInfo = new ProcessStartInfo
                     {
                         FileName = ResolveRestartExecutable(options),
                         WorkingDirectory = options.TargetDirectory,
@@ -160,9 +160,9 @@ internal class Program
                     // Removed in case these variables were inherited from the updater's own
                     // environment, so the restored launcher does not write a ready file meant for
                     // the failed attempt.
-                    recoveredProcess.Environment.Remove("LUMEN_UPDATE_HEALTH_PATH");
-                    recoveredProcess.Environment.Remove("LUMEN_UPDATE_HEALTH_TOKEN");
-                    Process.Start(recoveredProcess);
+                    recoveryStartInfo.Environment.Remove("LUMEN_UPDATE_HEALTH_PATH");
+                    recoveryStartInfo.Environment.Remove("LUMEN_UPDATE_HEALTH_TOKEN");
+                    Process.Start(recoveryStartInfo);
                 }
                 catch (Exception recoveryEx)
                 {
@@ -405,24 +405,24 @@ internal class Program
                 if (RestartManagerNative.RegisterResources(sessionHandle, (uint)resources.Length, resources, 0, Array.Empty<RestartManagerNative.UniqueProcess>(), 0, Array.Empty<string>()) != 0)
                     return null;
 
-                uint procInfoNeeded = 0;
-                uint procInfo = 0;
+                uint processInfoNeeded = 0;
+                uint processInfoCount = 0;
                 uint rebootReasons = 0;
                 // The first call passes no buffer and only learns how many entries are needed; any
                 // result other than ErrorMoreData with a nonzero count means there is nothing to
                 // report.
-                if (RestartManagerNative.GetList(sessionHandle, out procInfoNeeded, ref procInfo, null, ref rebootReasons) != RestartManagerNative.ErrorMoreData || procInfoNeeded == 0)
+                if (RestartManagerNative.GetList(sessionHandle, out processInfoNeeded, ref processInfoCount, null, ref rebootReasons) != RestartManagerNative.ErrorMoreData || processInfoNeeded == 0)
                     return null;
 
-                var processInfo = new RestartManagerNative.ProcessInfo[(int)procInfoNeeded];
-                procInfo = procInfoNeeded;
+                var processInfo = new RestartManagerNative.ProcessInfo[(int)processInfoNeeded];
+                processInfoCount = processInfoNeeded;
                 // The list can change between the two calls, so only the count returned by the
                 // second call is used.
-                if (RestartManagerNative.GetList(sessionHandle, out procInfoNeeded, ref procInfo, processInfo, ref rebootReasons) != 0 || procInfo == 0)
+                if (RestartManagerNative.GetList(sessionHandle, out processInfoNeeded, ref processInfoCount, processInfo, ref rebootReasons) != 0 || processInfoCount == 0)
                     return null;
 
                 return string.Join(", ", processInfo
-                    .Take((int)procInfo)
+                    .Take((int)processInfoCount)
                     .Select((process) => {
                         var name = string.IsNullOrWhiteSpace(process.AppName) ? process.ServiceShortName : process.AppName;
                         var pid = process.Process.ProcessId > 0 ? $" pid={process.Process.ProcessId}" : string.Empty;

@@ -35,13 +35,13 @@ public static class ItemTooltip
     /// Matches ^ followed by six hex digits. The 50 ms timeout bounds matching on long
     /// descriptions.
     /// </summary>
-    private static readonly Regex Colors = new("\\^([0-9a-fA-F]{6})", RegexOptions.Compiled, TimeSpan.FromMilliseconds(50));
+    private static readonly Regex ColorCodePattern = new("\\^([0-9a-fA-F]{6})", RegexOptions.Compiled, TimeSpan.FromMilliseconds(50));
 
     public static object? GetItem(DependencyObject obj) => obj.GetValue(ItemProperty);
     public static void SetItem(DependencyObject obj, object? value) => obj.SetValue(ItemProperty, value);
     public static void WarmCatalog() { _ = Catalog.Ready; }
 
-    private static MediaBrush Color(string color) => (MediaBrush)new BrushConverter().ConvertFromString(color)!;
+    private static MediaBrush ParseBrush(string color) => (MediaBrush)new BrushConverter().ConvertFromString(color)!;
     private static string T(string text) => LauncherLanguage.Current.Translate(text);
 
     /// <summary>
@@ -160,16 +160,16 @@ public static class ItemTooltip
         // An icon string that is not a usable URI leaves the image empty rather than failing the
         // tooltip.
         if (!string.IsNullOrWhiteSpace(item.Icon)) try { image.Source = new BitmapImage(new Uri(item.Icon, UriKind.RelativeOrAbsolute)); } catch (Exception ex) when (ex is UriFormatException or NotSupportedException) { }
-        head.Children.Add(new Border { Width = 48, Height = 48, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = Color("#020B16"), BorderBrush = Color("#5D471F"), BorderThickness = new(1), Child = image });
+        head.Children.Add(new Border { Width = 48, Height = 48, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Background = ParseBrush("#020B16"), BorderBrush = ParseBrush("#5D471F"), BorderThickness = new(1), Child = image });
         var text = new StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
-        text.Children.Add(new TextBlock { Text = metadata?.Name ?? item.Name, Foreground = Color("#F2CF68"), FontWeight = FontWeights.Bold, FontSize = 14, TextWrapping = TextWrapping.Wrap });
-        text.Children.Add(new TextBlock { Text = $"{T("Item")} {item.Id}", Foreground = Color("#77869A"), FontSize = 11, Margin = new(0, 4, 0, 0) });
+        text.Children.Add(new TextBlock { Text = metadata?.Name ?? item.Name, Foreground = ParseBrush("#F2CF68"), FontWeight = FontWeights.Bold, FontSize = 14, TextWrapping = TextWrapping.Wrap });
+        text.Children.Add(new TextBlock { Text = $"{T("Item")} {item.Id}", Foreground = ParseBrush("#77869A"), FontSize = 11, Margin = new(0, 4, 0, 0) });
         Grid.SetColumn(text, 1);
         head.Children.Add(text);
         host.Children.Add(head);
-        host.Children.Add(new Border { Height = 1, Background = Color("#5D471F") });
+        host.Children.Add(new Border { Height = 1, Background = ParseBrush("#5D471F") });
 
-        var description = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Color("#E7E0CD"), FontSize = 13, LineHeight = 18, Margin = new(0, 10, 0, 0) };
+        var description = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = ParseBrush("#E7E0CD"), FontSize = 13, LineHeight = 18, Margin = new(0, 10, 0, 0) };
         if (metadata is null) description.Text = T(unavailable ? "Item details are temporarily unavailable." : "Loading item details…");
         else
         {
@@ -179,18 +179,18 @@ public static class ItemTooltip
             MediaBrush brush = description.Foreground;
             // Each code colours the text after it until the next code. For example, "a^FF0000b"
             // gives "a" in the default colour and "b" in red, with the code itself removed.
-            foreach (Match match in Colors.Matches(content))
+            foreach (Match match in ColorCodePattern.Matches(content))
             {
                 description.Inlines.Add(new Run(content[previous..match.Index]) { Foreground = brush });
-                brush = Color("#" + match.Groups[1].Value);
+                brush = ParseBrush("#" + match.Groups[1].Value);
                 previous = match.Index + match.Length;
             }
             description.Inlines.Add(new Run(content[previous..]) { Foreground = brush });
         }
         host.Children.Add(description);
         // The stack line is omitted when the size is zero, negative or unknown.
-        if (metadata?.StackSize > 0) host.Children.Add(new TextBlock { Text = $"{T("Maximum stack")}: {metadata.StackSize:N0}", Foreground = Color("#CBD5E1"), FontSize = 11, Margin = new(0, 12, 0, 0) });
+        if (metadata?.StackSize > 0) host.Children.Add(new TextBlock { Text = $"{T("Maximum stack")}: {metadata.StackSize:N0}", Foreground = ParseBrush("#CBD5E1"), FontSize = 11, Margin = new(0, 12, 0, 0) });
         // Fixed width with vertical scrolling keeps long descriptions within 520 pixels of height.
-        return new Border { Width = 310, Padding = new(12), Background = Color("#071427"), BorderBrush = Color("#8D6A27"), BorderThickness = new(1), Child = new ScrollViewer { MaxHeight = 520, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled, Content = host } };
+        return new Border { Width = 310, Padding = new(12), Background = ParseBrush("#071427"), BorderBrush = ParseBrush("#8D6A27"), BorderThickness = new(1), Child = new ScrollViewer { MaxHeight = 520, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Disabled, Content = host } };
     }
 }

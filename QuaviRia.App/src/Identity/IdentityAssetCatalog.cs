@@ -39,11 +39,11 @@ public static class IdentityAssetCatalog
         {
             using var file = File.OpenRead(path);
             // Hex case is ignored because the manifest may store hashes in either case.
-            var ok = string.Equals(Convert.ToHexString(SHA256.HashData(file)), expected, StringComparison.OrdinalIgnoreCase)
+            var verifiedPath = string.Equals(Convert.ToHexString(SHA256.HashData(file)), expected, StringComparison.OrdinalIgnoreCase)
                 ? path : "";
             // TryAdd keeps the first result if another thread verified the same path concurrently.
-            Validated.TryAdd(path, ok);
-            return ok.Length == 0 ? null : ok;
+            Validated.TryAdd(path, verifiedPath);
+            return verifiedPath.Length == 0 ? null : verifiedPath;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

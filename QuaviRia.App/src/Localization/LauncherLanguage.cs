@@ -86,16 +86,16 @@ public sealed class LauncherLanguage : INotifyPropertyChanged
     {
         // Translation arrays omit English, so index is the language position minus one; English
         // gives -1.
-        var textIndex = Array.IndexOf(Codes, language) - 1;
+        var translationIndex = Array.IndexOf(Codes, language) - 1;
         if (messages.TryGetValue(text, out var translations))
         {
-            if (textIndex < 0) return text;
-            if (textIndex < translations.Length && !string.IsNullOrEmpty(translations[textIndex])) return translations[textIndex];
+            if (translationIndex < 0) return text;
+            if (translationIndex < translations.Length && !string.IsNullOrEmpty(translations[translationIndex])) return translations[translationIndex];
             RecordMiss(text);
             return text;
         }
         // In English, templates are only checked when missing strings are being recorded.
-        if (textIndex < 0 && AuditPath is null) return text;
+        if (translationIndex < 0 && AuditPath is null) return text;
         // Long text is not matched against templates and stays exact.
         if (text.Length > 2048) return text;
         foreach (var template in templates)
@@ -116,15 +116,15 @@ public sealed class LauncherLanguage : INotifyPropertyChanged
             var values = new Dictionary<int, string>();
             for (var index = 0; index < template.Arguments.Length; index++) values[template.Arguments[index]] = match.Groups[index + 1].Value;
             // In English a match only confirms the text is known, so no miss is recorded.
-            if (textIndex < 0) return text;
-            if (textIndex >= template.Translations.Length || string.IsNullOrEmpty(template.Translations[textIndex]))
+            if (translationIndex < 0) return text;
+            if (translationIndex >= template.Translations.Length || string.IsNullOrEmpty(template.Translations[translationIndex]))
             {
                 RecordMiss(text);
                 return text;
             }
 
             // Placeholders in the translation with no captured value are left as written.
-            return Regex.Replace(template.Translations[textIndex], @"\{(\d+)\}", token => values.GetValueOrDefault(int.Parse(token.Groups[1].Value), token.Value));
+            return Regex.Replace(template.Translations[translationIndex], @"\{(\d+)\}", token => values.GetValueOrDefault(int.Parse(token.Groups[1].Value), token.Value));
         }
 
         RecordMiss(text);

@@ -316,8 +316,8 @@ public sealed class UiSoundService
     private void Play(UiSoundKind kind)
     {
         // Ambience is gated by music settings, all other kinds by the interface volume.
-        var volumeHidden = kind == UiSoundKind.Ambience ? (!MusicEnabled || MusicVolume <= 0.01) : Volume <= 0.01;
-        if (IsHostHidden || volumeHidden) return;
+        var muted = kind == UiSoundKind.Ambience ? (!MusicEnabled || MusicVolume <= 0.01) : Volume <= 0.01;
+        if (IsHostHidden || muted) return;
 
         EnsureInitialized();
         var player = GetOrCreatePlayer(kind);

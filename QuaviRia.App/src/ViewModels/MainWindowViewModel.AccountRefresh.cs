@@ -614,12 +614,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // A segment with the same item and amount is preferred. Otherwise the first segment with
         // the same item is used. -1 means no match, and AnimateWheelSegmentsAsync then returns
         // without animating.
-        var matchingBySlotAndReward = WheelSegments
+        var matchingByItemAndAmount = WheelSegments
             .Select((segment, index) => new { segment, index })
             .FirstOrDefault(entry => entry.segment.ItemId == result.RewardItemId && entry.segment.Amount == result.RewardAmount);
-        if (matchingBySlotAndReward is not null)
+        if (matchingByItemAndAmount is not null)
         {
-            return matchingBySlotAndReward.index;
+            return matchingByItemAndAmount.index;
         }
 
         var matchingByReward = WheelSegments

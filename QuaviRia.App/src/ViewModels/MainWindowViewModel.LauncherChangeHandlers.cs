@@ -36,7 +36,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// in with the same access token, and the username, selected server and backend URL all match
     /// what was captured; any change makes results tied to the old session stale.
     /// </summary>
-    private bool IsClassicSessionCurrent(ref ClassicSessionSnapshot snapshot) { if (!snapshot.watch.IsCancellationRequested && IsAuthenticated && snapshot.token == _classicAccessToken) { return snapshot.username == AccountSummary?.Username && snapshot.server == SelectedServerProfileCode && snapshot.backend == _settings.BackendBaseUrl; } return false; }
+    private bool IsClassicSessionCurrent(ref ClassicSessionSnapshot snapshot) { if (!snapshot.cancellation.IsCancellationRequested && IsAuthenticated && snapshot.token == _classicAccessToken) { return snapshot.username == AccountSummary?.Username && snapshot.server == SelectedServerProfileCode && snapshot.backend == _settings.BackendBaseUrl; } return false; }
 
     partial void OnSelectedMarketModeChanged(string value)
     {
@@ -354,7 +354,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private struct ClassicSessionSnapshot
     {
-        public CancellationToken watch;
+        public CancellationToken cancellation;
         public string? backend;
         public string? token;
         public string? username;

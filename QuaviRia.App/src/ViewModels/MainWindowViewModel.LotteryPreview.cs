@@ -469,12 +469,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Candidates exclude the winner and must be at least uncommon (rank 2) and at most one
         // rank below the winner. For example, an epic win (rank 4) allows rare or better. If
         // nothing qualifies, a plain random pick is used, and that pick may be the winner itself.
-        var squareRewards = rewards
+        var nearMissCandidates = rewards
             .Where(reward => reward.Id != winningReward.Id && GetLotteryRarityRank(reward.Rarity) >= Math.Max(2, winningRank - 1))
             .ToArray();
 
-        return squareRewards.Length > 0
-            ? squareRewards[Random.Shared.Next(squareRewards.Length)]
+        return nearMissCandidates.Length > 0
+            ? nearMissCandidates[Random.Shared.Next(nearMissCandidates.Length)]
             : PickLauncherLotteryReward(rewards);
     }
 
