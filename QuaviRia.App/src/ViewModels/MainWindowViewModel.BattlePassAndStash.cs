@@ -473,8 +473,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var shouldSelect = !item.IsSelected;
-        item.IsSelected = shouldSelect;
+        item.IsSelected = !item.IsSelected;
         UiSoundService.Shared.PlayItemSelect();
         // Selection lives on the item, so dependent stash properties (counts, stack or split
         // availability) must be raised by hand.

@@ -190,9 +190,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     ("catchUp", catchUp)
                 });
             UiSoundService.Shared.PlayRewardClaim();
-            var summary = await _classicApiService.ClaimDailyRewardAsync(_settings, _classicAccessToken, reward.Day, catchUp);
-
-            DailyRewardsSummary = summary;
+            DailyRewardsSummary = await _classicApiService.ClaimDailyRewardAsync(_settings, _classicAccessToken, reward.Day, catchUp);
             var updatedRewards = DailyRewardsSummary?.Rewards?.ToList() ?? [];
             ApplyDailyRewardAffordabilityState(updatedRewards);
             ReplaceCollection(DailyRewardDays, updatedRewards);

@@ -601,7 +601,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Crypto donation invoice requested.",
                 properties: new (string Key, object? Value)[]
                 {
-                    ("priceUsd", (object)selectedOffer.PriceUsd),
+                    ("priceUsd", selectedOffer.PriceUsd),
                     ("creditAmount", selectedOffer.CreditAmount),
                     ("deliveryMethod", SelectedDonationDeliveryMethod)
                 });
@@ -626,7 +626,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 "Crypto invoice opened in the default browser.",
                 properties: new (string Key, object? Value)[]
                 {
-                    ("priceUsd", (object)selectedOffer.PriceUsd),
+                    ("priceUsd", selectedOffer.PriceUsd),
                     ("creditAmount", selectedOffer.CreditAmount),
                     ("deliveryMethod", SelectedDonationDeliveryMethod)
                 });
@@ -1057,7 +1057,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 $"Cancel requested for market order {order.Id}.",
                 properties: new (string Key, object? Value)[]
                 {
-                    ("orderId", (object)order.Id),
+                    ("orderId", order.Id),
                     ("type", order.Type)
                 });
 
@@ -1070,7 +1070,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 message,
                 properties: new (string Key, object? Value)[]
                 {
-                    ("orderId", (object)order.Id),
+                    ("orderId", order.Id),
                     ("type", order.Type)
                 });
             // The modules are refreshed only on success, so the order list drops the cancelled
@@ -1086,7 +1086,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 $"Market cancel failed for order {order.Id}.",
                 properties: new (string Key, object? Value)[]
                 {
-                    ("orderId", (object)order.Id),
+                    ("orderId", order.Id),
                     ("type", order.Type)
                 });
         }

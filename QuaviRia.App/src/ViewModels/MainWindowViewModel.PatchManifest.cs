@@ -103,13 +103,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
         // For classic, "zh" reads the setting named Ru, "ru" and "vi" have no legacy path, and
         // every other locale uses the general path. The setter below must keep the same mapping.
-        var legacyRootPath = NormalizeClientLocaleCode(SelectedClientLocaleCode) switch
+        return NormalizeClientLocaleCode(SelectedClientLocaleCode) switch
         {
             "zh" => _settings.PreferredGameRootPathRu,
             "ru" or "vi" => null,
             _ => _settings.PreferredGameRootPath
         };
-        return legacyRootPath;
     }
 
     /// <summary>

@@ -239,8 +239,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
                 try
                 {
-                    var lotteries = await lotteriesTask;
-                    ApplyBackendLauncherLotteries(lotteries);
+                    ApplyBackendLauncherLotteries(await lotteriesTask);
                 }
                 catch (Exception ex)
                 {
@@ -294,8 +293,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
 
                 // This was awaited earlier through WhenAll, so here it only unwraps the result.
-                var marketOrdersData = await ordersTask;
-                ReplaceCollection(MarketOrders, marketOrdersData);
+                ReplaceCollection(MarketOrders, await ordersTask);
                 RebuildMarketCollections();
                 OnPropertyChanged(nameof(MarketOverviewText));
                 OnPropertyChanged(nameof(LowestMarketPriceText));

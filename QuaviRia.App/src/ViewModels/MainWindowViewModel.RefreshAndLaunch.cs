@@ -227,8 +227,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _processStateRefreshInProgress = true;
         try
         {
-            var presenceSnapshot = await _presenceSnapshotService.CaptureAsync(SelectedInstall, _settings.ProcessName);
-            PresenceSnapshot = presenceSnapshot;
+            PresenceSnapshot = await _presenceSnapshotService.CaptureAsync(SelectedInstall, _settings.ProcessName);
         }
         catch (Exception ex)
         {
